@@ -1,0 +1,12 @@
+namespace EventRewards.Core
+{
+    /// <summary>
+    /// How a container write proceeds.
+    /// </summary>
+    public enum ContainerWrite
+    {
+        Write,
+        RequestOwnership,
+        Defer
+    }
+}

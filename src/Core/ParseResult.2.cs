@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace EventRewards.Core
+{
+    /// <summary>
+    /// Holds the outcome of loading a catalog. Catalog starts as RewardCatalog.Empty, never null,
+    /// and the error and warning lists are readonly but still mutable.
+    /// </summary>
+    public sealed class ParseResult
+    {
+        public bool Success;
+        public RewardCatalog Catalog = RewardCatalog.Empty;
+        public readonly List<string> Errors = new List<string>();
+        public readonly List<string> Warnings = new List<string>();
+    }
+}

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace EventRewards.Core
+{
+    /// <summary>Итог разбора файла наград.</summary>
+    public sealed class ParseResult
+    {
+        public bool Success;
+        /// <summary>
+        /// Starts as RewardCatalog.Empty, not null, and Success starts false.
+        /// </summary>
+        public RewardCatalog Catalog = RewardCatalog.Empty;
+        public readonly List<string> Errors = new List<string>();
+        public readonly List<string> Warnings = new List<string>();
+    }
+}

@@ -1,0 +1,12 @@
+namespace EventRewards.Core
+{
+    /// <summary>
+    /// Revocation commands.
+    /// </summary>
+    public enum RevokeAction
+    {
+        Revoke,
+        List,
+        Unrevoke
+    }
+}

@@ -1,0 +1,12 @@
+namespace EventRewards.Core
+{
+    /// <summary>
+    /// Kinds of skill bonus.
+    /// </summary>
+    public enum SkillBonus
+    {
+        Level,
+        Gain,
+        Damage
+    }
+}
