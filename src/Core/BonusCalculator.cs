@@ -13,27 +13,39 @@ namespace EventRewards.Core
         /// A cost is never reduced below 10% of its base.
         /// </summary>
         public const float MinCostFactor = 0.1f;
+        /// <summary>Суммарный потолок скилл-бонуса.</summary>
         public const float MaxSkillLevelSum = 100f;
+        /// <summary>Нижняя граница множителя порога прилива.</summary>
         public const float MinAdrenalineThresholdFactor = 0.1f;
 
         /// <summary>The adrenaline caps: summed, the on-hit per-swing amounts, and the ship speed.</summary>
         public const float MaxAdrenalineSum = 200f;
+        /// <summary>Потолок суммарного бонуса прилива за удар.</summary>
         public const float MaxAdrenalineOnHitSum = 5f;
+        /// <summary>Потолок процентного бонуса скорости корабля.</summary>
         public const float MaxShipSpeedSum = 50f;
+        /// <summary>Потолок надбавки к регенерации здоровья.</summary>
         public const float MaxHealthRegenSum = 200f;
+        /// <summary>Потолок бонуса сытости: +100% удваивает прибавку от еды.</summary>
         public const float MaxFoodStatsSum = 100f;
+        /// <summary>Нижняя граница множителя расхода еды.</summary>
         public const float MinFoodDrainFactor = 0.1f;
 
         /// <summary>Potion effect bonuses.</summary>
         public const float MaxPotionDurationSum = 200f;
+        /// <summary>Нижняя граница множителя перезарядки зелий.</summary>
         public const float MinPotionCooldownFactor = 0.1f;
+        /// <summary>Потолок бонуса силы зелий.</summary>
         public const float MaxPotionPowerSum = 100f;
 
         /// <summary>What a reduced cooldown is floored at above the potion's own active phase.</summary>
         public const float PotionCooldownMarginSeconds = 2f;
 
+        /// <summary>Нижняя граница множителя расхода выносливости на строительство.</summary>
         public const float MinBuildStaminaFactor = 0.1f;
+        /// <summary>Потолок суммарной дальности постройки.</summary>
         public const float MaxBuildRangeSum = 20f;
+        /// <summary>Нижняя граница множителя урона от падения.</summary>
         public const float MinFallDamageFactor = 0.1f;
 
         /// <summary>The maximum durability percent a client applies to its own gear.</summary>
@@ -42,7 +54,9 @@ namespace EventRewards.Core
         /// Material costs are never reduced below half.
         /// </summary>
         public const float MinMaterialCostFactor = 0.5f;
+        /// <summary>Потолок шанса не потратить боеприпас: 50 — ровно половина выстрелов.</summary>
         public const float MaxAmmoSaveSum = 50f;
+        /// <summary>Потолок бонуса дополнительных копий крафта.</summary>
         public const float MaxCraftYieldSum = 100f;
 
         /// <summary>The tolerance against float error in the rounded cost and yield.</summary>
@@ -52,9 +66,13 @@ namespace EventRewards.Core
         /// Capped so a hull's damage factor never falls below 0.1.
         /// </summary>
         public const float MaxHullArmorPercent = 90f;
+        /// <summary>Потолок бонуса руля.</summary>
         public const float MaxRudderSum = 200f;
+        /// <summary>Потолок бонуса скорости гребли.</summary>
         public const float MaxRowSpeedSum = 100f;
+        /// <summary>Потолок радиуса щита.</summary>
         public const float MaxDomeRadius = 100f;
+        /// <summary>Потолок суммы бонуса дальности крюка.</summary>
         public const float MaxGrappleRangeSum = 200f;
 
         /// <summary>Multiplies a cost by <c>1 + percent / 100</c>, floored at 10%.</summary>
@@ -69,6 +87,7 @@ namespace EventRewards.Core
         /// <summary>The factor applied to the adrenaline threshold: percentage reduction, floored.</summary>
         public static float AdrenalineThresholdFactor(float pct)
         {
+            // Example: pct -100 gives 0, which is raised to 0.1.
             float factor = 1f + pct / 100f;
             return factor < MinAdrenalineThresholdFactor ? MinAdrenalineThresholdFactor : factor;
         }
@@ -77,6 +96,7 @@ namespace EventRewards.Core
         /// below 1 is clamped up.</summary>
         public static float AdrenalineDurationFactor(float pct)
         {
+            // Example: -30 gives 0.7, which is raised to 1. +50 gives 1.5.
             float factor = 1f + pct / 100f;
             return factor < 1f ? 1f : factor;
         }
@@ -331,6 +351,8 @@ namespace EventRewards.Core
             {
                 return a == 0f ? vanilla : vanilla - a;
             }
+            // Example: vanilla 60, new item 20 at 50% (delta 10), equipped item 30 at 20% (delta
+            // 6) gives 64.
             float b = equippedBase * (ArmorFactor(equippedPct) - 1f);
             return a == 0f && b == 0f ? vanilla : vanilla + a - b;
         }

@@ -40,6 +40,8 @@ namespace EventRewards.Core
         /// <summary>
         /// Clamp reads every limit below through Math.Max(0, …), so a negative setting acts as 0
         /// and never inverts a range.
+        /// Bonuses that reduce a cost take the
+        /// limit as the size of a negative value, so a limit of 50 allows the range [-50; 0].
         /// </summary>
         public float MaxCarryWeight = 500f;
         public float MaxMoveSpeedPercent = 20f;
@@ -51,7 +53,9 @@ namespace EventRewards.Core
         public float MaxBlockPowerPercent = 100f;
         public float MaxToolTier = 10f;
         // бонусы v2: потолок resist/прыжков, маны и костей
+        /// <summary>Strongest resistance level allowed.</summary>
         public ResistLevel MaxResistance = ResistLevel.VeryResistant;
+        /// <summary>Extra air jumps ceiling.</summary>
         public int MaxAirJumps = 1;
         public float MaxEitr = 100f;
         public float MaxEitrRegenPercent = 100f;
@@ -62,11 +66,13 @@ namespace EventRewards.Core
         public float MaxSkillGainPercent = 100f;
         public float MaxDamageSkillPercent = 100f;
         public float MaxAdrenalinePercent = 100f;
+        /// <summary>Reduction of the adrenaline threshold, percent.</summary>
         public float MaxAdrenalineThresholdReductionPercent = 50f;
         public float MaxAdrenalineDurationPercent = 100f;
         public float MaxAdrenalineOnHit = 2f;
         public float MaxShipSpeedPercent = 50f;
         // v3: длительность награжденного эффекта адреналина
+        /// <summary>Seconds.</summary>
         public float MaxAdrenalineEffectDuration = 180f;
         public float MaxHealthRegenPercent = 100f;
         public float MaxFoodStatsPercent = 50f;
@@ -97,8 +103,12 @@ namespace EventRewards.Core
         public float MaxFogClearPercent = 75f;
         public bool AllowRainCloud = true;     // false отключает rainCloud
         // box 71: потолок добавочного урона стихии
+        /// <summary>Maximum flat added damage per element.</summary>
         public float MaxAddDamage = 100f;
         // box 72: immune к морозу понижается до veryResistant
+        /// <summary>
+        /// Lowers an immune frost resistance to very resistant.
+        /// </summary>
         public bool DowngradeFrostImmune = true;
         // белый список: эффекты допустимы только отсюда
         public HashSet<string> AllowedEffects = ParseEffectList(DefaultAllowedEffects);
@@ -170,6 +180,11 @@ namespace EventRewards.Core
         }
 
         /// <summary>Возвращает обрезанную копию; при обрезке пишет понятную причину в warnings.</summary>
+        /// <remarks>
+        /// Never modifies the input. Every value that changes adds one
+        /// warning to warnings, so the caller must pass a list that is not null. The input must
+        /// also be non-null because Clone is called on it directly.
+        /// </remarks>
         public RewardBonuses Clamp(RewardBonuses input, string rewardId, List<string> warnings)
         {
             // All changes are made on the clone, which is what gets returned.
@@ -281,6 +296,7 @@ namespace EventRewards.Core
             // This runs after the frost downgrade, so a frost level already lowered to
             // veryResistant is checked again here and can be lowered further. A negative
             // MaxResistance is treated as None.
+            // The comparison relies on the enum order, where a higher int means a stronger level.
             ResistLevel ResistCap = MaxResistance < 0 ? ResistLevel.None : MaxResistance;
             // All eight resist types are checked as indices 0–7. Any level above the cap is
             // replaced by the cap and reported.
@@ -312,6 +328,8 @@ namespace EventRewards.Core
         /// <summary>
         /// Walks all 24 slots of one skill map. Zero slots are left alone, others are held to [0;
         /// Max], and warnings name both the map and the skill.
+        /// The loop bound must match RewardSkills.Names,
+        /// because the field label is built from that list by index.
         /// </summary>
         private static void ClampSkills(RewardBonuses R, SkillBonus Map, float Max, string Id, List<string> Warnings)
         {

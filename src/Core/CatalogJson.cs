@@ -12,6 +12,8 @@ namespace EventRewards.Core
         /// Output is one line of the form {"rewards":[...]}. Zero bonuses, false flags and default
         /// item fields are left out, so reading it back needs the same defaults: quality 1, variant
         /// 0, and stack and multishot absent unless above 1.
+        /// Empty effect lists are left out as well, so any reader has to treat an absent key as its
+        /// default. onDeath is always written.
         /// </summary>
         public static string Serialize(RewardCatalog catalog)
         {
@@ -36,6 +38,8 @@ namespace EventRewards.Core
                 if (D.Bonuses.FairWind) Bonuses["fairWind"] = true;
                 if (D.Bonuses.RainCloud) Bonuses["rainCloud"] = true;
                 if (D.Bonuses.CalmDome) Bonuses["calmDome"] = true;
+                // The resist object is written only when HasResist is true, and inside it only
+                // levels other than None are included.
                 if (D.Bonuses.HasResist)
                 {
                     var ResistObj = new JObject();
@@ -56,6 +60,8 @@ namespace EventRewards.Core
                     }
                     Bonuses["addDamage"] = AddDamage;
                 }
+                // Each of the three skill maps becomes its own key, named by RewardSkills.MapName,
+                // and holds only the skills that are not zero.
                 for (int M = 0; M < 3; M++)
                 {
                     SkillBonus Map = (SkillBonus)M;

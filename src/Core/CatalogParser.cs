@@ -18,6 +18,7 @@ namespace EventRewards.Core
 
         /// <summary>
         /// \z, unlike $, does not match before a trailing newline, so "abc\n" is rejected.
+        /// Only lowercase ASCII letters, digits and underscore.
         /// </summary>
         static readonly System.Text.RegularExpressions.Regex IdPattern =
             new System.Text.RegularExpressions.Regex(@"^[a-z0-9_]+\z");
@@ -156,6 +157,8 @@ namespace EventRewards.Core
             bool stackArmed = isPlainItem != null &&
                               stackToken is JValue { Value: long stackBound } && stackBound > 1;
             // isValidBasePrefab is called without a null check, so callers must always supply it.
+            // When stacked, only isPlainItem is asked and isValidBasePrefab is not, so a stackable
+            // item passes even if it would fail the equip check, and the reverse.
             if (string.IsNullOrEmpty(basePrefab) ||
                 !(stackArmed ? isPlainItem(basePrefab) : isValidBasePrefab(basePrefab)))
             {
@@ -188,6 +191,8 @@ namespace EventRewards.Core
                         validQuality = false;
                     }
                 }
+                // Quality 0 or negative rejects the entry, while a quality above the base's
+                // maximum is only clamped below.
                 if (!validQuality || rawQuality < 1 || rawQuality > int.MaxValue)
                 {
                     warnings.Add($"Награда '{id}': quality должен быть целым числом от 1, пропущена");
@@ -254,6 +259,7 @@ namespace EventRewards.Core
 
                 foreach (var prop in bonusesObj.Properties())
                 {
+                    // Флаги вместо чисел: тип тут bool, а не float.
                     // These flags accept only true or false. A wrong type drops the entry even in
                     // tolerant mode.
                     if (prop.Name == "featherFall" || prop.Name == "fireproof" ||
@@ -290,6 +296,7 @@ namespace EventRewards.Core
                         continue;
                     }
 
+                    // Навыки — объект вида {'Axes': 4, 'Spears': -1}.
                     if (RewardSkills.TryParseMap(prop.Name, out var map))
                     {
                         if (!ParseSkillMap(prop.Value, id, map, bonuses, ignoreUnknownBonuses, warnings)) return null;
@@ -314,6 +321,8 @@ namespace EventRewards.Core
                         warnings.Add($"Награда '{id}': бонус '{prop.Name}' должен быть числом, пропущена");
                         return null;
                     }
+                    // A double beyond float range may become infinity rather than throw; only NaN
+                    // is filtered below.
                     float value;
                     try
                     {
@@ -331,6 +340,8 @@ namespace EventRewards.Core
                         warnings.Add($"Награда '{id}': бонус '{prop.Name}' не является допустимым числом, пропущена");
                         return null;
                     }
+                    // Уровень инструмента и число прыжков — целые числа: запись с дробью
+                    // отклоняется как испорченная.
                     // 2.0 passes as an integer, and 2.5 does not.
                     if ((prop.Name == "toolTier" || prop.Name == "doubleJump") &&
                         value != Math.Floor(value))
@@ -338,6 +349,8 @@ namespace EventRewards.Core
                         warnings.Add($"Награда '{id}': бонус '{prop.Name}' должен быть целым числом, пропущена");
                         return null;
                     }
+                    // Range limits are not applied here; limits.Clamp at construction clamps the
+                    // collected bonuses.
                     // In strict mode an unrecognised name ends up here.
                     if (!bonuses.TrySet(prop.Name, value))
                     {
@@ -347,6 +360,7 @@ namespace EventRewards.Core
                 }
             }
 
+            // Эффекты проверяются по списку разрешённых в limits.
             var effects = new List<string>();
             JToken effectsToken = obj["effects"];
             if (effectsToken != null && effectsToken.Type != JTokenType.Null)
@@ -388,6 +402,8 @@ namespace EventRewards.Core
                 }
             }
 
+            // Эффекты, выдаваемые при адреналине, и их длительность в секундах. Без списка
+            // эффектов длительность не действует.
             var adrenalineEffects = new List<string>();
             JToken adrenalineToken = obj["adrenalineEffects"];
             if (adrenalineToken != null && adrenalineToken.Type != JTokenType.Null)
@@ -501,11 +517,15 @@ namespace EventRewards.Core
                 }
             }
 
+            // Заклинание посоха: действует только на посох с одиночным выстрелом, на прочем
+            // предмете поле отбрасывается с предупреждением.
             var spell = DvergrSpell.None;
             JToken spellToken = obj["spell"];
             if (spellToken != null && spellToken.Type != JTokenType.Null)
             {
                 string raw = spellToken.Type == JTokenType.String ? spellToken.Value<string>() : null;
+                // In tolerant mode an unknown spell name leaves spell as whatever TryParse wrote
+                // to it.
                 if (!DvergrSpells.TryParse(raw, out spell))
                 {
                     if (!ignoreUnknownBonuses)
@@ -522,6 +542,8 @@ namespace EventRewards.Core
                 }
             }
 
+            // Возврат в руку после броска: только для метательного оружия, на прочих предметах
+            // поле отбрасывается с предупреждением.
             bool returnToHand = false;
             JToken returnToken = obj["returnToHand"];
             if (returnToken != null && returnToken.Type != JTokenType.Null)
@@ -543,6 +565,8 @@ namespace EventRewards.Core
                 }
             }
 
+            // Одноручный хват двуручного меча; на прочем оружии поле отбрасывается с предупреждением
+            // — шаблон как у «spell» и «returnToHand».
             bool oneHanded = false;
             JToken oneHandedToken = obj["oneHanded"];
             if (oneHandedToken != null && oneHandedToken.Type != JTokenType.Null)
@@ -563,6 +587,7 @@ namespace EventRewards.Core
                 }
             }
 
+            // Парный хват: только одноручный меч или топор.
             bool dual = false;
             JToken dualToken = obj["dual"];
             if (dualToken != null && dualToken.Type != JTokenType.Null)
@@ -591,6 +616,8 @@ namespace EventRewards.Core
                 return null;
             }
 
+            // Залповый выстрел лука и арбалета: неверное значение пропускает запись в строгом
+            // режиме, на прочем оружии поле отбрасывается с предупреждением.
             const int MaxMultishot = 7;
             int multishot = 1;
             JToken multishotToken = obj["multishot"];
@@ -606,6 +633,7 @@ namespace EventRewards.Core
                         validInt = false;
                     }
                 }
+                // Zero, negative and above 7 are invalid; in tolerant mode the default of 1 stays.
                 if (!validInt || raw < 1 || raw > MaxMultishot)
                 {
                     if (!ignoreUnknownBonuses)
@@ -624,6 +652,7 @@ namespace EventRewards.Core
                 }
             }
 
+            // Шаг веера между стрелами выстрела, градусы.
             float multishotSpread = 4f;
             JToken spreadToken = obj["multishotSpread"];
             if (spreadToken != null && spreadToken.Type != JTokenType.Null)
@@ -897,6 +926,7 @@ namespace EventRewards.Core
         /// <summary>
         /// Таблица сопротивлений «тип урона: уровень». Ошибочная пара
         /// пропускается с предупреждением.
+        /// resist: {'Slash': 'veryResistant', 'Fire': 'immune'} — тип урона и уровень сопротивления.
         /// </summary>
         static bool ParseResist(JToken token, string id, RewardBonuses bonuses,
                                 bool tolerant, List<string> warnings)
@@ -922,6 +952,7 @@ namespace EventRewards.Core
                 }
                 // A bad pair is skipped with a warning, and the reward is kept. Only a non-object
                 // resist drops the reward.
+                // Tolerant mode skips bad pairs without any warning.
                 if (tolerant) continue;
                 if (!validType)
                     warnings.Add($"Награда '{id}': resist — неизвестный тип урона '{prop.Name}' (допустимы {string.Join(", ", Resist.TypeNames)}), запись пропущена");
@@ -934,6 +965,7 @@ namespace EventRewards.Core
 
         /// <summary>
         /// Добавочный урон оружия: «стихия: число», положенный к урону атаки.
+        /// addDamage: {'Fire': 4, 'Lightning': 2} — добавочный урон стихией.
         /// </summary>
         static bool ParseAddDamage(JToken token, string id, RewardBonuses bonuses,
                                    bool tolerant, List<string> warnings)
@@ -950,6 +982,8 @@ namespace EventRewards.Core
             {
                 bool validType = ElementDamage.TryParse(prop.Name, out var type);
                 bool validAmount = TryReadNumber(prop.Value, out var amount);
+                // A later duplicate element key in the object calls SetAddDamage again with its
+                // own value.
                 if (validType && validAmount)
                 {
                     bonuses.SetAddDamage(type, amount);
@@ -968,6 +1002,7 @@ namespace EventRewards.Core
 
         /// <summary>
         /// Бонусы навыков: объект «навык: число».
+        /// Карты навыков: {'Axes': 4, 'Spears': -1}. 'All' не принимается.
         /// </summary>
         static bool ParseSkillMap(JToken token, string id, SkillBonus map, RewardBonuses bonuses,
                                   bool tolerant, List<string> warnings)
@@ -1046,6 +1081,8 @@ namespace EventRewards.Core
                     warnings.Add($"Награда '{id}': {field} — эффект '{name}' не входит в {allowedName}, пропущен");
                     continue;
                 }
+                // Existence is asked only after the allow list passes, so the delegate is never
+                // called for a disallowed name.
                 if (!tolerant && effectExists != null && !effectExists(name))
                 {
                     warnings.Add($"Награда '{id}': {field} — эффект '{name}' не найден в ObjectDB, пропущен");

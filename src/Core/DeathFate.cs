@@ -4,6 +4,9 @@ using System.Collections.Generic;
 namespace EventRewards.Core
 {
     // What becomes of a reward's item when its bearer dies: the `onDeath` of its reward definition.
+    /// <summary>
+    /// What happens to an item on death.
+    /// </summary>
     public enum DeathFate
     {
         Keep,    // returned on respawn

@@ -5,14 +5,6 @@ using System.Text;
 
 namespace EventRewards.Core
 {
-    // Persisted in queue.json as a word, so the file stays readable.
-    public enum DeliveryState
-    {
-        Pending,    // awaiting delivery
-        Delivered,  // handed over; `unmark` brings it back
-        Cancelled,  // by number; final
-    }
-
     // One record per grant: what was delivered, to whom, for what, and where that stands. Never
     // removed. `N` is the serial the admin names in #N commands; RewardId is the definition's id,
     // still kept after an edit removes it from the set.

@@ -4,17 +4,6 @@ namespace EventRewards.Core
 {
     // The dvergr staff spells a reward can cast: their names, prefabs and hints, plus the per-spell
     // constants the plugin holds to.
-    public enum DvergrSpell
-    {
-        None,       // no spell
-        Icebolt,    // the staff's whole damage as frost
-        Nova,       // frost around the caster
-        Power,      // support: a damage bonus for allies
-        Heal,       // support: heals allies
-        Fireball,   // the staff's whole damage as fire, plus ground fire
-        Firestorm,  // three fireballs sharing the staff's damage, each leaving ground fire
-    }
-
     public static class DvergrSpells
     {
         public const string AllowedNames = "icebolt, nova, power, heal, fireball, firestorm";

@@ -2,16 +2,6 @@ using System;
 
 namespace EventRewards.Core
 {
-    // The elemental damage types a reward can carry.
-    public enum ElementType
-    {
-        Fire,
-        Frost,
-        Poison,
-        Lightning,
-        Spirit,
-    }
-
     // Arrays indexed by ElementType, in the declaration's order.
     public static class ElementDamage
     {

@@ -1,5 +1,6 @@
 namespace EventRewards.Core
 {
+    // The elemental damage types a reward can carry.
     /// <summary>
     /// Elemental damage kinds.
     /// </summary>

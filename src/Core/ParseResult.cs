@@ -3,6 +3,10 @@ using System.Collections.Generic;
 namespace EventRewards.Core
 {
     /// <summary>Итог разбора файла наград.</summary>
+    /// <remarks>
+    /// Holds the outcome of loading a catalog. Catalog starts as RewardCatalog.Empty, never null,
+    /// and the error and warning lists are readonly but still mutable.
+    /// </remarks>
     public sealed class ParseResult
     {
         public bool Success;

@@ -3,13 +3,6 @@ using System.Collections.Generic;
 
 namespace EventRewards.Core
 {
-    public enum RevokeAction
-    {
-        Revoke,
-        Unrevoke,
-        List
-    }
-
     public sealed class RevokeRequest
     {
         public RevokeAction Action;

@@ -2,13 +2,17 @@ namespace EventRewards.Core
 {
     /// <summary>
     /// Бонусы одной награды. 0 = бонуса нет.
+    /// Most values combine additively; tool tier, double jump, dome radius,
+    /// mist and fog clearing and resistances take the maximum instead.
     /// </summary>
     public sealed class RewardBonuses
     {
-        /// <summary>
-        /// Merged by taking the maximum in Add, not by summing: tiers 2 and 3 give 3.
-        /// </summary>
+        // added on top of the vanilla 300 kg (Player.m_maxCarryWeight)
         public float CarryWeight;    // носимый вес
+        /// <summary>
+        /// Percent or absolute is decided by the consumers; here it only sums across rewards, like
+        /// the other plain floats.
+        /// </summary>
         public float MoveSpeed;      // скорость ходьбы
         public float StaminaRegen;   // реген выносливости
         public float RunStaminaDrain;// расход выносливости на бег
@@ -16,6 +20,9 @@ namespace EventRewards.Core
         public float MaxStamina;     // плоско +выносливость
         public float Damage;
         public float BlockPower;     // плоско к силе блока щитом
+        /// <summary>
+        /// Merged by taking the maximum in Add, not by summing: tiers 2 and 3 give 3.
+        /// </summary>
         public float ToolTier;       // плоско к тиру инструментов
         /// <summary>
         /// Boolean flags are merged with OR in Add. They have no entry in Get, TrySet or
@@ -59,6 +66,10 @@ namespace EventRewards.Core
         public bool FairWind;        // попутный ветер кораблику
         public bool RainCloud;
         public bool CalmDome;
+        /// <summary>
+        /// Combined by maximum, unlike most floats, so overlapping domes don't grow past the
+        /// largest one.
+        /// </summary>
         public float DomeRadius;     // радиус CalmDome
         public float MistClear;
         public float FogClear;
@@ -109,6 +120,8 @@ namespace EventRewards.Core
         {
             // Example: id 14 maps to index 8, Crossbows. An id missing from VanillaIds gives 0
             // instead of throwing.
+            // Vanilla ids aren't contiguous (8 then 14, 13 then 100), so they go through a lookup
+            // rather than straight indexing.
             int skill = RewardSkills.FromVanilla(vanillaSkill);
             return skill < 0 ? 0f : _skills[(int)map][skill];
         }
@@ -125,6 +138,7 @@ namespace EventRewards.Core
         }
 
         /// <summary>Уровень сопротивления одной стихии.</summary>
+        /// <remarks>ResistLevel.None if unset.</remarks>
         public ResistLevel GetResist(ResistType type) => _resist[(int)type];
 
         public void SetResist(ResistType type, ResistLevel level) => _resist[(int)type] = level;
@@ -136,9 +150,9 @@ namespace EventRewards.Core
             {
                 for (int i = 0; i < _resist.Length; i++)
                 {
-                    // Only ResistLevel.Normal counts as no resistance; any other level makes this
+                    // Only ResistLevel.None counts as no resistance; any other level makes this
                     // true.
-                    if (_resist[i] != ResistLevel.Normal) return true;
+                    if (_resist[i] != ResistLevel.None) return true;
                 }
 
                 return false;
@@ -293,6 +307,8 @@ namespace EventRewards.Core
         /// <summary>Складывает бонусы. Инструмент — по максимуму.</summary>
         public void Add(RewardBonuses other)
         {
+            // Order doesn't matter: every combine is a sum, a maximum or an OR, so stacking
+            // rewards gives the same result in any order.
             // Most values add up, so two rewards with +10 carry weight give +20.
             CarryWeight += other.CarryWeight;
             MoveSpeed += other.MoveSpeed;
@@ -309,6 +325,8 @@ namespace EventRewards.Core
             for (int i = 0; i < _resist.Length; i++)
             {
                 // Each element keeps the higher of the two enum values.
+                // Resist levels compare by enum value, so ResistLevel members must be declared
+                // weakest to strongest.
                 if (other._resist[i] > _resist[i]) _resist[i] = other._resist[i];
             }
 

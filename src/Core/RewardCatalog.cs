@@ -4,6 +4,8 @@ namespace EventRewards.Core
 {
     /// <summary>
     /// Каталог наград с поиском по id.
+    /// A keyed set of reward definitions, free of Unity so the
+    /// asset parser is unit testable without a running game.
     /// </summary>
     public sealed class RewardCatalog
     {
@@ -13,6 +15,7 @@ namespace EventRewards.Core
         /// </summary>
         public RewardCatalog(List<RewardDefinition> rewards)
         {
+            // Copies the list so later changes by the caller don't bypass the id index.
             _all = new List<RewardDefinition>(rewards);
             foreach (RewardDefinition reward in _all) _byId[reward.Id] = reward;
         }
@@ -36,6 +39,10 @@ namespace EventRewards.Core
         private readonly List<RewardDefinition> _all;
         private readonly Dictionary<string, RewardDefinition> _byId = new Dictionary<string, RewardDefinition>();
 
+        /// <summary>
+        /// Shared instance: nothing reaches its list from outside except read-only, so sharing it
+        /// is harmless.
+        /// </summary>
         public static readonly RewardCatalog Empty = new RewardCatalog(new List<RewardDefinition>());
     }
 }

@@ -26,20 +26,26 @@ namespace EventRewards.Core
             Name = name;
             Description = description ?? "";
             Bonuses = bonuses ?? new RewardBonuses();
+            // Quality below 1 is raised to 1, so 0 or a negative value from the asset file reads
+            // as 1.
             Quality = quality < 1 ? 1 : quality;
             Variant = variant < 0 ? 0 : variant;
             Effects = Distinct(effects);
             AdrenalineEffects = Distinct(adrenalineEffects);
+            // Negative or NaN durations fall to 0, because every comparison with NaN is false.
             AdrenalineEffectDuration = adrenalineEffectDuration > 0f ? adrenalineEffectDuration : 0f;
             NoRepair = noRepair;
             OnDeath = onDeath;
             Indestructible = indestructible;
             Spell = spell;
             ReturnToHand = returnToHand;
+            // Stack, Multishot and Quality are floored at 1 so no consumer sees zero copies or
+            // zero projectiles.
             Stack = stack < 1 ? 1 : stack;
             OneHanded = oneHanded;
             Dual = dual;
             Multishot = multishot < 1 ? 1 : multishot;
+            // NaN and negative spread both become 0 by the same check.
             MultishotSpread = multishotSpread > 0f ? multishotSpread : 0f;
             ShockRadius = shockRadius > 0f ? shockRadius : 0f;
             Thunderclap = thunderclap;
@@ -71,18 +77,28 @@ namespace EventRewards.Core
         public IReadOnlyList<string> Effects { get; }
         public IReadOnlyList<string> AdrenalineEffects { get; }
         public float AdrenalineEffectDuration { get; }
+        /// <summary>True for a piece that can't be repaired or upgraded.</summary>
         public bool NoRepair { get; }
         /// <summary>Куда денется при смерти — см. DeathFate.</summary>
+        /// <remarks>What happens to the piece on its owner's death. Default DeathFate.Keep.</remarks>
         public DeathFate OnDeath { get; }
+        /// <summary>True for an indestructible piece; it lifts the repair block NoRepair sets. False by default.</summary>
         public bool Indestructible { get; }
         /// <summary>Заклинание дварфов; None — обычная вещь.</summary>
         public DvergrSpell Spell { get; }
+        /// <summary>True for a weapon that returns to its owner's hand. False by default.</summary>
         public bool ReturnToHand { get; }
+        /// <summary>How many copies of the item share one slot, at least 1.</summary>
         public int Stack { get; }
+        /// <summary>True when copies of the item stack, i.e. Stack is above one.</summary>
         public bool Plain => Stack > 1;
+        /// <summary>True for a weapon held in one hand.</summary>
         public bool OneHanded { get; }
+        /// <summary>True for a weapon wielded in both hands at once.</summary>
         public bool Dual { get; }
+        /// <summary>How many projectiles one shot fires, at least 1.</summary>
         public int Multishot { get; }
+        /// <summary>Spread of a multishot in degrees, never negative.</summary>
         public float MultishotSpread { get; }
         public float ShockRadius { get; }
         public Thunderclap Thunderclap { get; }
@@ -92,6 +108,7 @@ namespace EventRewards.Core
         /// NoRepair alone.
         /// </summary>
         public bool RepairBlocked => NoRepair && !Indestructible;
+        /// <summary>True when upgrades are refused, decided by NoRepair alone.</summary>
         public bool UpgradeBlocked => NoRepair;
     }
 }

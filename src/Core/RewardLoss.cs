@@ -8,8 +8,18 @@ namespace EventRewards.Core
     /// </summary>
     public static class RewardLoss
     {
+        /// <summary>The announcement template; {player} and {reward} are the placeholders.</summary>
         public const string DefaultMessage = "Боги смеются: «{reward}» забрала Хель, и {player} вновь начинает путь. Вставай, викинг, сага не окончена!";
+
+        // Player names and reward names are embedded into a chat message, so they are
+        // stripped of tags, control characters and whitespace runs and capped to keep
+        // the message readable.
         public const int MaxNameLength = 48;
+
+        /// <summary>
+        /// Matches only whole tags without nested brackets; the Replace calls that follow drop any
+        /// stray &lt; or &gt; it left.
+        /// </summary>
         private static readonly Regex Tags = new Regex("<[^<>]*>");
 
         /// <summary>
@@ -18,6 +28,8 @@ namespace EventRewards.Core
         public static LossCheck Check(string id, RewardCatalog catalog, out RewardDefinition def)
         {
             def = null;
+            // UnknownId covers a missing catalogue and an empty id as well as an id not in the
+            // catalogue.
             if (catalog == null || string.IsNullOrEmpty(id) || !catalog.TryGet(id, out def))
             {
                 return LossCheck.UnknownId;
@@ -35,6 +47,8 @@ namespace EventRewards.Core
             if (string.IsNullOrEmpty(raw)) return "?";
             // Whole tags are removed first, then any lone angle brackets, so "<b>Ivar</b>" becomes
             // "Ivar" and leftovers cannot form a new tag.
+            // With every bracket removed, sanitized text can't open a rich-text tag inside the
+            // chat message.
             string stripped = Tags.Replace(raw, "").Replace("<", "").Replace(">", "");
 
             StringBuilder builder = new StringBuilder(stripped.Length);
@@ -53,6 +67,7 @@ namespace EventRewards.Core
                 pendingSpace = false;
                 builder.Append(c);
                 // The limit is counted in UTF-16 units.
+                // The cut may split a surrogate pair; the check after the loop trims it.
                 if (builder.Length >= MaxNameLength) break;
             }
             // не оставлять половину суррогатной пары
@@ -66,9 +81,13 @@ namespace EventRewards.Core
         /// <summary>
         /// Only the template is scanned, so a placeholder inside a name is not expanded again. A
         /// blank template gives an empty string.
+        /// An empty string turns the announcement off. Substitution values pass
+        /// through Sanitize first, so a crafted player name can't forge markup.
         /// </summary>
         public static string FormatMessage(string template, string player, string reward)
         {
+            // The template is used as written and isn't sanitized; only the two values filled into
+            // it are.
             if (string.IsNullOrWhiteSpace(template)) return "";
             string p = Sanitize(player);
             string r = Sanitize(reward);

@@ -18,6 +18,7 @@ namespace EventRewards.Core
         /// <summary>
         /// Positions here index the skill maps and match VanillaIds one to one, so both arrays must
         /// keep the same order.
+        /// Adding, removing or reordering shifts saved skill bonuses onto other skills.
         /// </summary>
         public static readonly string[] Names =
         {
@@ -36,6 +37,7 @@ namespace EventRewards.Core
             110                        // Ride
         };
 
+        /// <summary>True and the index for a known skill name.</summary>
         public static bool TryParse(string name, out int index)
         {
             // Exact, case-sensitive match. The result is a map index, not a SkillType id.
@@ -45,6 +47,7 @@ namespace EventRewards.Core
 
         public static readonly string[] MapNames = { "skillLevel", "skillGain", "damageSkill" };
 
+        /// <summary>True and the map for a skill-block field name, one of MapNames.</summary>
         public static bool TryParseMap(string fieldName, out SkillBonus map)
         {
             int index = Array.IndexOf(MapNames, fieldName);
@@ -53,6 +56,9 @@ namespace EventRewards.Core
             return index >= 0;
         }
 
+        /// <summary>
+        /// Throws for a SkillBonus value outside 0..2.
+        /// </summary>
         public static string MapName(SkillBonus map) => MapNames[(int)map];
 
         /// <summary>

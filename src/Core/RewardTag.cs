@@ -9,10 +9,12 @@ namespace EventRewards.Core
     public static class RewardTag
     {
         /// <summary>
+        /// The custom data key holding the reward id.
         /// Items tagged under a different key would no longer be found by GetId.
         /// </summary>
         public const string Key = "elralix.EventRewards.id";
 
+        /// <summary>The custom data key naming the player the piece is bound to, the decimal of their player id.</summary>
         public const string OwnerKey = "elralix.EventRewards.owner";
         /// <summary>
         /// A missing or empty id both give null.
@@ -26,6 +28,7 @@ namespace EventRewards.Core
             return id;
         }
 
+        /// <summary>The owner value a player id is tagged with.</summary>
         public static string FormatOwner(long playerId) => playerId.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>
@@ -38,6 +41,8 @@ namespace EventRewards.Core
                 return 0;
             }
 
+            // A key that exists with a damaged value reads 0, the same as unclaimed, so such a
+            // piece is treated as unbound.
             return ParseOwner(raw);
         }
 
@@ -56,6 +61,7 @@ namespace EventRewards.Core
             return owner;
         }
 
+        /// <summary>Tags an item with its owner, 0 clears the binding.</summary>
         public static void SetOwner(IDictionary<string, string> customData, long playerId)
         {
             if (customData == null)

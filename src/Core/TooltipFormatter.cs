@@ -103,11 +103,11 @@ namespace EventRewards.Core
             SkillLines(sb, d.Bonuses, SkillBonus.Level, "{0}", "", skillName);
             SkillLines(sb, d.Bonuses, SkillBonus.Gain, "Рост навыка {0}", "%", skillName);
             if (d.Bonuses.FeatherFall) sb.Append("\nСловно пёрышко");
-            // Eight resist types are walked; only levels other than Normal are shown.
+            // Eight resist types are walked; only levels other than None are shown.
             for (int t = 0; t < 8; t++)
             {
                 var lv = d.Bonuses.GetResist((ResistType)t);
-                if (lv != ResistLevel.Normal)
+                if (lv != ResistLevel.None)
                     sb.Append("\nСопротивление ").Append(Resist.TypeNameRu((ResistType)t))
                         .Append(": <color=orange>").Append(Resist.LevelNameRu(lv)).Append("</color>");
             }
