@@ -1,0 +1,55 @@
+// Stand-in driver (not game API and not the real game code): sets up a fresh world of the stand-in
+// in which the plugin loads and runs, as the game does when a world starts.
+using System.IO;
+using UnityEngine;
+
+public static class GameWorld
+{
+    /// <summary>The object carrying the world's managers (ZNet, ZNetScene, ObjectDB, HUD …).</summary>
+    public static GameObject Root { get; private set; }
+
+    /// <summary>A fresh listen server (or a dedicated one) whose BepInEx config folder is
+    /// <paramref name="configPath"/>. ZNet is not started yet, so the plugin can load first; then
+    /// <see cref="Start"/>.</summary>
+    public static void Create(string configPath, bool dedicated = false)
+    {
+        Shutdown();
+        EngineLoop.Reset();
+        Ship.Instances.Clear();
+        ShieldGenerator.m_instances.Clear();
+        EffectArea.Clear();
+        Character.Clear();
+        Directory.CreateDirectory(configPath);
+        BepInEx.Paths.ConfigPath = configPath;
+
+        var random = new System.Random();
+        new ZDOMan(random.NextInt64(1L, long.MaxValue));
+        Root = new GameObject("_GameWorld");
+        Root.AddComponent<ZNet>().m_isDedicated = dedicated;
+        new ZRoutedRpc().Register("ShowMessage",
+            (sender, pkg) => MessageHud.instance?.ShowMessage((MessageHud.MessageType)pkg.ReadInt(), pkg.ReadString()));
+        Root.AddComponent<ZNetScene>();
+        Root.AddComponent<ObjectDB>();
+        Root.AddComponent<ZoneSystem>();
+        Root.AddComponent<RandEventSystem>();
+        Root.AddComponent<Console>();
+        Root.AddComponent<MessageHud>();
+        Root.AddComponent<Hud>();
+        Root.AddComponent<Game>().m_playerProfile = new PlayerProfile(random.NextInt64(1L, long.MaxValue), "Игрок");
+    }
+
+    /// <summary>Starts the world: ZNet.Start, as the game does once the scene is up.</summary>
+    public static void Start() => ZNet.instance.Start();
+
+    /// <summary>A world object made from the prefab table, with its ZDO, at the position.</summary>
+    public static GameObject Spawn(string prefab, Vector3 position) => Prefabs.Instantiate(prefab, position);
+
+    /// <summary>Ends the world: its managers are destroyed (ZNet.OnDestroy runs).</summary>
+    public static void Shutdown()
+    {
+        if (Root != null) Object.Destroy(Root);
+        Root = null;
+        ZRoutedRpc.instance = null;
+        ZDOMan.instance = null;
+    }
+}
