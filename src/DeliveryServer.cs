@@ -152,7 +152,7 @@ namespace EventRewards
             {
                 return result;
             }
-            foreach (DeliveryEntry entry in _queue.Pending())
+            foreach (DeliveryEntry entry in _queue.Pending(null))
             {
                 if (rewardIds.Contains(entry.RewardId) && (playerId == 0 || entry.PlayerId == playerId))
                 {
@@ -184,7 +184,7 @@ namespace EventRewards
             Running = true;
             Plugin.Log.LogInfo(
                 "Event Rewards: игроков в списке " + _roster.Count +
-                ", в очереди доставки ожидают " + _queue.Pending().Count +
+                ", в очереди доставки ожидают " + _queue.Pending(null).Count +
                 (PluginConfig.DeliveryEnabled.Value ? "" : " (доставка выключена в cfg)"));
         }
 

@@ -110,7 +110,7 @@ namespace EventRewards
 
             // When a player code is present, the ids go out as the raw IdList string and the code
             // is re-formatted for the server. The local count is not sent.
-            if (req.Code is uint code)
+            if (req.Code is int code)
             {
                 Remote("give", req.IdList, PlayerCode.Format(code));
                 return;

@@ -40,10 +40,14 @@ namespace EventRewards
             // Set before anything else so that config binding, patching and network setup can log
             // through Log.
             Log = this.Logger;
+            // Settings are bound before anything else so the patches, networking and commands
+            // registered below can read configured values as soon as they run.
             PluginConfig.Bind(Config);
             // The Harmony id is the plugin GUID.
             var harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
+            // Runs after PatchAll and reuses the same Harmony instance, so the optional shield mod
+            // patches share this plugin's Guid as their owner.
             Patches.DualWield.PatchShieldMeBruh(harmony);
             RewardNetwork.Init();
             CommandManager.Instance.AddConsoleCommand(new EventRewardCommand());

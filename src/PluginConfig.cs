@@ -63,6 +63,9 @@ namespace EventRewards
         private static ConfigEntry<float> _maxRudder;
         private static ConfigEntry<float> _maxRowSpeed;
         private static ConfigEntry<float> _maxDomeRadius;
+        private static ConfigEntry<float> _maxMistClearRadius;
+        private static ConfigEntry<float> _maxFogClearPercent;
+        private static ConfigEntry<bool> _allowRainCloud;
         private static ConfigEntry<float> _maxAddDamage;
         public static ConfigEntry<bool> AnnounceRewardLoss;
         public static ConfigEntry<string> RewardLossMessage;
@@ -82,6 +85,10 @@ namespace EventRewards
         /// parses. An empty value turns the feature off.
         /// </summary>
         public static ConfigEntry<string> ShipSpeedPercent;
+        public static ConfigEntry<float> FogClearFullRange;
+        public static ConfigEntry<float> FogClearFadeRange;
+        public static ConfigEntry<float> RainCloudRange;
+        public static ConfigEntry<string> RainCloudEnvironment;
         public static ConfigEntry<Vector3> DualLeftPosition;
         public static ConfigEntry<Vector3> DualLeftRotation;
         public static ConfigEntry<bool> DualLeftMirror;
@@ -110,6 +117,17 @@ namespace EventRewards
             // since SettingChanged fires only on later changes. Without this call the table stays
             // empty until the entry is edited.
             Patches.ShipSpeed.RebuildPrefabTable(ShipSpeedPercent.Value);
+
+            // The fog strength is full up to FogClearFullRange from the ship and fades to nothing
+            // at FogClearFadeRange; a fade range not beyond the full range gives a hard edge.
+            FogClearFullRange = cfg.Bind("Ships (client)", "FogClearFullRange", 30f,
+                new ConfigDescription("Расстояние от корабля-награды с fogClear, в пределах которого туман редеет в полную силу, м.", new AcceptableValueRange<float>(0f, 1000f)));
+            FogClearFadeRange = cfg.Bind("Ships (client)", "FogClearFadeRange", 60f,
+                new ConfigDescription("Расстояние от корабля-награды с fogClear, к которому ослабление тумана плавно сходит на нет, м. Не больше FogClearFullRange — резкая граница.", new AcceptableValueRange<float>(0f, 1000f)));
+            RainCloudRange = cfg.Bind("Ships (client)", "RainCloudRange", 30f,
+                new ConfigDescription("Расстояние от корабля-награды с rainCloud, в пределах которого у игрока начинается дождь, м; прекращается он на 5 м дальше. 0 — дождь кораблей выключен.", new AcceptableValueRange<float>(0f, ShipRain.MaxRange)));
+            RainCloudEnvironment = cfg.Bind("Ships (client)", "RainCloudEnvironment", ShipRain.DefaultEnvironment,
+                "Имя окружения (погоды) игры, которое включает rainCloud у корабля-награды. Пусто — дождь кораблей выключен.");
 
             // One shared range of 0 to 100000 covers the limits that have no natural cap of their
             // own. Entries with a real ceiling get their own tighter range. For example, eitr and
@@ -185,6 +203,11 @@ namespace EventRewards
             _maxRudder = cfg.Bind("Limits (server)", "MaxRudderPercent", 100f, new ConfigDescription("Предел свойства корабля-награды rudder (сила руля, поворот под парусом и на вёслах), %.", new AcceptableValueRange<float>(0f, 200f)));
             _maxRowSpeed = cfg.Bind("Limits (server)", "MaxRowSpeedPercent", 50f, new ConfigDescription("Предел свойства корабля-награды rowSpeed (прибавка к скорости на вёслах), %.", new AcceptableValueRange<float>(0f, 100f)));
             _maxDomeRadius = cfg.Bind("Limits (server)", "MaxDomeRadius", 40f, new ConfigDescription("Предел свойства постройки-награды domeRadius (радиус купола щитового генератора при полном запасе костей), м. Ванильный купол — около 30 м.", new AcceptableValueRange<float>(0f, 100f)));
+            // mistClear and fogClear also have hard ceilings of their own, 40 m and 90 %, which
+            // the ranges follow.
+            _maxMistClearRadius = cfg.Bind("Limits (server)", "MaxMistClearRadius", 30f, new ConfigDescription("Предел свойства корабля-награды mistClear (радиус рассеивания тумана вокруг корабля, как у шара-рассеивателя), м.", new AcceptableValueRange<float>(0f, ShipFog.MaxMistClearRadius)));
+            _maxFogClearPercent = cfg.Bind("Limits (server)", "MaxFogClearPercent", 75f, new ConfigDescription("Предел свойства корабля-награды fogClear (насколько редеет туман у игроков рядом с кораблём), %.", new AcceptableValueRange<float>(0f, ShipFog.MaxFogClearPercent)));
+            _allowRainCloud = cfg.Bind("Limits (server)", "AllowRainCloud", true, "Разрешить свойство корабля-награды rainCloud (дождь у игроков рядом с кораблём). При false оно снимается с предупреждением в журнале.");
             _maxAddDamage = cfg.Bind("Limits (server)", "MaxAddDamage", 100f, new ConfigDescription("Предел свойства оружия-награды addDamage — прибавка урона одной стихией (огонь, мороз, яд, молния, дух) к урону самого оружия, единиц урона. Огонь, яд и дух игра наносит со временем.", new AcceptableValueRange<float>(0f, 1000f)));
 
             AnnounceRewardLoss = cfg.Bind("Announcements (server)", "AnnounceRewardLoss", true,
@@ -313,6 +336,9 @@ namespace EventRewards
                 MaxRudderPercent = _maxRudder.Value,
                 MaxRowSpeedPercent = _maxRowSpeed.Value,
                 MaxDomeRadius = _maxDomeRadius.Value,
+                MaxMistClearRadius = _maxMistClearRadius.Value,
+                MaxFogClearPercent = _maxFogClearPercent.Value,
+                AllowRainCloud = _allowRainCloud.Value,
                 MaxAddDamage = _maxAddDamage.Value
             };
         }

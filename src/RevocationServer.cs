@@ -410,7 +410,7 @@ internal static class RevocationServer
         _list.TryGet(parsed.N, out var entry);
         var outcome = _list.Cancel(parsed.N, System.DateTime.UtcNow);
         var saved = true;
-        if (outcome == UnrevokeResult.Cancelled)
+        if (outcome == UnrevokeResult.Ok)
         {
             saved = Save();
             Plugin.Log.LogInfo(RevocationText.CancelledLog(entry));

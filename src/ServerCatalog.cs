@@ -20,7 +20,8 @@ namespace EventRewards
         public static string FilePath => Path.Combine(Paths.ConfigPath, "elralix.EventRewards.rewards.json");
 
         /// <summary>
-        /// Starts empty until the first successful Reload. After that it is only ever replaced by a
+        /// Starts empty until the first successful Reload, so readers such as ShipRewards.TryGet can
+        /// call Count and TryGet before any load. After that it is only ever replaced by a
         /// fully parsed catalog, never by a partial one.
         /// </summary>
         public static RewardCatalog Current { get; private set; } = RewardCatalog.Empty;
@@ -57,6 +58,7 @@ namespace EventRewards
             // the next Reload.
             BonusLimits limits = PluginConfig.Limits();
             bool strict = false;
+            // The checks are passed in as delegates so the Core parser needs no game types.
             // The resolvers check names against live game data. Several of them answer true while
             // ObjectDB is not loaded, so a load before the world exists accepts those entries
             // instead of rejecting them.
@@ -89,6 +91,7 @@ namespace EventRewards
             return message;
         }
 
+        /// <summary>Resets the catalog to empty.</summary>
         internal static void Reset() => Current = RewardCatalog.Empty;
 
         // ---------------- vanilla-object resolvers ----------------
@@ -105,6 +108,8 @@ namespace EventRewards
         /// real single-stack equipment.</summary>
         private static bool IsValidBasePrefab(string name)
         {
+            // Pieces and ships are handled before the ObjectDB lookup because they are scene
+            // prefabs, not items.
             // Pieces are tested before ships and items. Without ZNetScene, a piece or ship name
             // passes on the name test alone; once loaded, a piece must carry a ShieldGenerator.
             if (PieceReward.IsPiecePrefab(name))
@@ -126,7 +131,9 @@ namespace EventRewards
         }
 
         /// <summary>Variants the game itself offers for the item.
-        /// Pieces and ships have no equipment variant model.</summary>
+        /// Pieces and ships have no equipment variant model. <c>m_variants</c> is a count the
+        /// game only compares with <c>&gt; 1</c>, and the index goes into <c>m_icons[variant]</c>,
+        /// so the limit is the smaller of the count and the real number of icons.</summary>
         private static int VariantCount(string name)
         {
             ItemDrop item = FindItemDrop(name);
@@ -277,6 +284,7 @@ namespace EventRewards
                    ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode(name)) != null;
         }
 
+        /// <summary>Quality ceiling: the base maximum plus the raise from the config.</summary>
         private static int MaxQuality(string name)
         {
             ItemDrop item = FindItemDrop(name);

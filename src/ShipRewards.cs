@@ -18,6 +18,10 @@ namespace EventRewards
         /// </summary>
         public static readonly int KeyHash = "elralix.EventRewards.ship".GetStableHashCode();
 
+        /// <summary>
+        /// Returns true only when the plugin is enabled and the tag is non-empty, not revoked, in
+        /// the catalog and a ship reward. Every false return leaves def null.
+        /// </summary>
         public static bool TryGet(ZDO zdo, out RewardDefinition def)
         {
             def = null;
@@ -46,6 +50,8 @@ namespace EventRewards
             def = null;
             if (ship == null) return false;
             ZNetView nview = ship.GetComponent<ZNetView>();
+            // IsValid is checked first so a view without a ZDO yields false instead of passing a
+            // null ZDO.
             return nview != null && nview.IsValid() && TryGet(nview.GetZDO(), out def);
         }
 
@@ -74,7 +80,8 @@ namespace EventRewards
             string current = zdo.GetString(KeyHash, "");
             string shipName = Utils.GetPrefabName(ship.gameObject);
 
-            // Status needs no admin rights; only clear and assign are gated below.
+            // Status needs no admin rights; only clear and assign are gated below. The name comes
+            // from the client's RewardState catalog.
             if (arg.Length == 0)
             {
                 if (current.Length == 0)
@@ -103,6 +110,8 @@ namespace EventRewards
                 }
                 // The ZDO is claimed before the write so this client writes it as owner.
                 nview.ClaimOwnership();
+                // An empty string is used instead of removing the key. TryGet and the status query
+                // both read empty as no reward.
                 zdo.Set(KeyHash, "");
                 print(shipName + ": награда " + current + " снята");
                 Plugin.Log.LogInfo(

@@ -21,6 +21,13 @@ namespace UnityEngine
 
         /// Destroys at once (Unity waits for the end of the frame): a game object takes its
         /// components and children with it.
+        /// Driver of the loader (BepInEx keeps its plugins' object so): the object's behaviours
+        /// outlive EngineLoop.Reset, so a plugin loaded once goes on updating in each new world.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (target is GameObject go) go.m_dontDestroy = true;
+        }
+
         public static void Destroy(Object obj)
         {
             if (!obj) return;
@@ -127,6 +134,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
         private bool m_activeSelf = true;
+        internal bool m_dontDestroy;
 
         public GameObject(string name)
         {
@@ -312,10 +320,11 @@ namespace UnityEngine
             }
         }
 
-        /// Forgets every registered behaviour and coroutine and restarts the clock.
+        /// Forgets every registered behaviour (but those kept by DontDestroyOnLoad) and coroutine
+        /// and restarts the clock.
         public static void Reset()
         {
-            s_behaviours.Clear();
+            s_behaviours.RemoveAll(b => !b || !b.gameObject.m_dontDestroy);
             s_coroutines.Clear();
             Errors.Clear();
             Time.time = Time.deltaTime = Time.realtimeSinceStartup = 0f;

@@ -203,7 +203,7 @@ namespace EventRewards.Patches
                 else placement = KeepPlacement.Forced;              // надгробие не приняло — возвращаем в инвентарь поверх
             }
 
-            if (placement == KeepPlacement.InInventory || placement == KeepPlacement.Forced)
+            if (placement == KeepPlacement.Original || placement == KeepPlacement.Forced)
             {
                 if (placement == KeepPlacement.Forced)
                     Plugin.Log.LogWarning($"onDeath: ячейка {at} занята, награда {item.m_shared.m_name} возвращена поверх");

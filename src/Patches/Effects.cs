@@ -28,8 +28,8 @@ namespace EventRewards.Patches
         /// <summary>Сливает наш уровень с ванильным модификатором — Resist.MergeVanilla.</summary>
         private static void Merge(ref HitData.DamageModifier field, ResistLevel ours)
         {
-            // A Neutral level leaves the vanilla modifier exactly as it is.
-            if (ours == ResistLevel.Neutral) return;
+            // A None level leaves the vanilla modifier exactly as it is.
+            if (ours == ResistLevel.None) return;
             field = (HitData.DamageModifier)Resist.MergeVanilla((int)field, ours);
         }
     }

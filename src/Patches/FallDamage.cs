@@ -26,7 +26,8 @@ namespace EventRewards.Patches
 
     /// <summary>
     /// featherFall: the CapeFeather equip effect (SE_Stats) is applied to the local character
-    /// when that effect is not already on it.
+    /// when that effect is not already on it. Its values (m_maxMaxFallSpeed, m_fallDamageModifier)
+    /// are read from that effect, not copied.
     /// </summary>
     internal static class FeatherFall
     {
@@ -42,7 +43,7 @@ namespace EventRewards.Patches
             if (_resolved)
             {
                 // The object cast tells "never found" (true null) from a Unity object that was
-                // destroyed.
+                // destroyed. A lookup that found nothing stays null without retrying.
                 if ((object)_stats == null || _stats)
                     return _stats;
 
@@ -56,6 +57,8 @@ namespace EventRewards.Patches
             if (objectDb == null)
                 return null;
 
+            // Marked resolved only once ObjectDB exists, so calls made before the database loads
+            // retry later.
             _resolved = true;
             var cape = objectDb.GetItemPrefab(CapePrefab);
             var item = cape != null ? cape.GetComponent<ItemDrop>() : null;
@@ -67,6 +70,7 @@ namespace EventRewards.Patches
             }
             else if (!_warned)
             {
+                // Warn once per resolution, not on every frame the effect is asked for.
                 _warned = true;
                 Plugin.Log.LogWarning("Prefab CapeFeather or its SE_Stats equip effect not found: featherFall has no effect");
             }
@@ -101,11 +105,13 @@ namespace EventRewards.Patches
             if (!FeatherFall.TryGet(__instance, ___m_character, out var stats))
                 return;
 
+            // Zero or less means no cap; a smaller fall speed is left alone.
             if (stats.m_maxMaxFallSpeed > 0f && vel.y < -stats.m_maxMaxFallSpeed)
                 vel.y = -stats.m_maxMaxFallSpeed;
         }
     }
 
+    /// <summary>featherFall: the cape's modifier is applied to the base landing damage.</summary>
     [HarmonyPatch(typeof(SEMan), nameof(SEMan.ModifyFallDamage))]
     internal static class FeatherFallDamagePatch
     {

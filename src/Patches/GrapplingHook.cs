@@ -6,7 +6,8 @@ namespace EventRewards.Patches
 {
     /// <summary>
     /// Grappling-hook range: a projectile that spawns a GrapplingPoint on hit flies faster by the
-    /// range factor.
+    /// range factor. Without a reward GrappleRangeFactor is 1.0 and nothing changes. Local player
+    /// only.
     /// </summary>
     [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
     internal static class GrappleProjectilePatch
@@ -30,6 +31,10 @@ namespace EventRewards.Patches
         }
     }
 
+    /// <summary>
+    /// After Activate the point's length (m_maxLength) is set from the prefab's value times the
+    /// same factor.
+    /// </summary>
     [HarmonyPatch(typeof(GrapplingPoint), nameof(GrapplingPoint.Activate))]
     internal static class GrapplePointPatch
     {

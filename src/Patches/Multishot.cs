@@ -11,7 +11,8 @@ namespace EventRewards.Patches
     [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst))]
     internal static class MultishotBurstPatch
     {
-        /// <summary>Projectiles of the burst in flight; zero between bursts.</summary>
+        /// <summary>Projectiles of the burst in flight; zero between bursts. Shared with
+        /// MultishotFanPatch; nonzero only between this prefix and the finalizer.</summary>
         internal static int Count;
 
         /// <summary>Projectiles already set up in this burst.</summary>
@@ -44,7 +45,8 @@ namespace EventRewards.Patches
 
         private static System.Exception Finalizer(System.Exception __exception)
         {
-            // Never leak into a later shot.
+            // Never leak into a later shot. Runs even when the burst throws; returning the
+            // exception rethrows it unchanged.
             Count = 0;
             return __exception;
         }
@@ -68,6 +70,7 @@ namespace EventRewards.Patches
             if (angle == 0f)
                 return;
 
+            // Turning about world up keeps the fan horizontal and the vertical aim unchanged.
             var turn = Quaternion.AngleAxis(angle, Vector3.up);
             velocity = turn * velocity;
             // Turning the rotation too keeps the projectile's model aligned with its new flight.

@@ -12,6 +12,9 @@ namespace EventRewards.Patches
     {
         public const string UpgradeRefused = "Наградную вещь нельзя улучшать";
 
+        /// <summary>
+        /// A null item is never blocked.
+        /// </summary>
         public static bool BlocksRepair(ItemDrop.ItemData item)
         {
             return item != null && RewardState.TryGetReward(item, out var reward) && reward.RepairBlocked;
@@ -25,6 +28,7 @@ namespace EventRewards.Patches
         /// <summary>Tells the local player in the centre of the screen.</summary>
         public static void Refuse()
         {
+            // No local player, as on a server, means no message.
             var player = Player.m_localPlayer;
             if (player != null)
                 player.Message(MessageHud.MessageType.Center, UpgradeRefused);
@@ -73,7 +77,8 @@ namespace EventRewards.Patches
     internal static class NoRepairDoCraftingPatch
     {
         /// <summary>
-        /// First, so the refusal runs before any prefix that could start crafting.
+        /// First, so the refusal runs before any prefix that could start crafting. This is a second
+        /// gate behind OnCraftPressed, for crafting that reaches DoCrafting directly.
         /// </summary>
         [HarmonyPriority(Priority.First)]
         private static bool Prefix(ItemDrop.ItemData ___m_craftUpgradeItem)

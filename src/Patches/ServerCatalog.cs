@@ -25,7 +25,8 @@ namespace EventRewards.Patches
 
     /// <summary>
     /// When ZNet goes away the catalog is emptied and every service is shut down and reset,
-    /// so nothing carries over to the next world.
+    /// so nothing carries over to the next world. It runs on every ZNet teardown, on clients as
+    /// well as on servers, so Shutdown and Reset are also called where Init never ran.
     /// </summary>
     [HarmonyPatch(typeof(ZNet), nameof(ZNet.OnDestroy))]
     internal static class ZNetDestroyPatch
