@@ -35,6 +35,7 @@ public static class GameWorld
         Root.AddComponent<Console>();
         Root.AddComponent<MessageHud>();
         Root.AddComponent<Hud>();
+        Root.AddComponent<EnvMan>();
         Root.AddComponent<Game>().m_playerProfile = new PlayerProfile(random.NextInt64(1L, long.MaxValue), "Игрок");
     }
 

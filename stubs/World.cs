@@ -458,11 +458,54 @@ public class ZSyncTransform : MonoBehaviour { }
 public class EnvSetup
 {
     public string m_name;
+    public float m_fogDensity;
 }
 
+/// <summary>The weather: each frame it takes the environment in force (a set override, else the
+/// first one) and sets the scene's fog from it.</summary>
 public class EnvMan : MonoBehaviour
 {
-    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public static EnvMan instance;
+
+    public List<EnvSetup> m_environments = new List<EnvSetup>
+    {
+        new EnvSetup { m_name = "Clear", m_fogDensity = 0.001f },
+        new EnvSetup { m_name = "LightRain", m_fogDensity = 0.01f },
+        new EnvSetup { m_name = "Misty", m_fogDensity = 0.05f },
+    };
+
+    /// <summary>Driver: a forced environment name (as a raid or a console command sets), or empty.</summary>
+    public string m_forceEnv = "";
+
+    /// <summary>Driver: the environment in force since the last frame.</summary>
+    public EnvSetup m_currentEnv;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    private void Update()
+    {
+        string name = GetEnvironmentOverride();
+        EnvSetup env = string.IsNullOrEmpty(name) ? null : m_environments.Find(e => e.m_name == name);
+        SetEnv(env ?? m_environments[0]);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetEnvironmentOverride() => m_forceEnv;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetEnv(EnvSetup env)
+    {
+        m_currentEnv = env;
+        RenderSettings.fogDensity = env.m_fogDensity;
+    }
 }
 
 /// <summary>A raid on an area of the world.</summary>
