@@ -150,10 +150,10 @@ public static class Prefabs
             "TrinketFlametalEitr", "TrinketFlametalStaminaHealth", "TrinketIronHealth", "TrinketIronStamina",
             "TrinketScaleStaminaDamage", "TrinketSilverDamage", "TrinketSilverResist",
         })
-            list.Add(new SE_Stats { name = name, m_name = "$se_" + name.ToLowerInvariant(), m_ttl = name.StartsWith("GP_") ? 300f : 0f });
+            list.Add(new SE_Stats { name = name, m_name = "$se_" + name.ToLowerInvariant(), m_ttl = name.StartsWith("GP_") ? 300f : name.StartsWith("Trinket") ? 20f : 0f });
         list.Add(new SE_Stats { name = "SlowFall", m_name = "$se_slowfall", m_maxMaxFallSpeed = 5f, m_fallDamageModifier = -1f });
         list.Add(new SE_Stats { name = "Potion_frostresist", m_name = "$se_frostres", m_ttl = 600f });
-        list.Add(new SE_Stats { name = "Potion_health_minor", m_name = "$se_healthpotion", m_ttl = 120f, m_healthOverTime = 50f, m_healthOverTimeDuration = 10f });
+        list.Add(new SE_Stats { name = "Potion_health_minor", m_name = "$se_healthpotion", m_category = "healthpotion", m_cooldownIcon = new Sprite(), m_ttl = 120f, m_healthOverTime = 50f, m_healthOverTimeDuration = 10f });
         list.Add(new SE_Stats { name = "Potion_stamina_minor", m_name = "$se_staminapotion", m_ttl = 120f, m_staminaUpFront = 80f });
         list.Add(new SE_Stats { name = "SE_Dvergr_heal", m_name = "$se_dvergr_heal", m_ttl = 10f, m_healthOverTime = 60f, m_healthOverTimeDuration = 10f, m_healthOverTimeInterval = 1f });
         return list;
