@@ -35,16 +35,12 @@ namespace EventRewards.Tests.Delivery
 
         internal static DeliveryQueue SavedQueue() => DeliveryQueueJson.Parse(File.ReadAllText(TestWorld.File("queue.json"))).Queue;
 
-        /// <summary>A client's character as the server's copy of its ZDO holds it. The stand-in has no
-        /// ZDO sync yet, so the copy is put into ZDOMan's table directly.</summary>
+        /// <summary>A client's character as the server's copy of its ZDO holds it.</summary>
         static ZDO ClientCharacter(long uid, long playerId, string name, Vector3 position)
         {
-            var zdo = new ZDO(new ZDOID(uid, 1), position);
-            zdo.SetOwner(uid);
+            var zdo = ZDOMan.instance.CreateNewZDO(new ZDOID(uid, 1), position, "Player".GetStableHashCode());
             zdo.Set(ZDOVars.s_playerID, playerId);
             zdo.Set(ZDOVars.s_playerName, name);
-            var byId = (Dictionary<ZDOID, ZDO>)typeof(ZDOMan).GetField("m_objectsByID", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZDOMan.instance);
-            byId[zdo.m_uid] = zdo;
             return zdo;
         }
 
