@@ -344,6 +344,16 @@ public class ZDOMan
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
+    /// <summary>Driver: the copy of another peer's ZDO under its id, made at its first data.</summary>
+    public ZDO GetOrCreateZDO(ZDOID id)
+    {
+        if (m_objectsByID.TryGetValue(id, out ZDO zdo)) return zdo;
+        zdo = new ZDO(id, Vector3.zero);
+        m_objectsByID[id] = zdo;
+        SectorList(zdo.m_sector, true).Add(zdo);
+        return zdo;
+    }
+
     /// <summary>Destroys a ZDO this session owns; one owned by another peer is left alone.</summary>
     public void DestroyZDO(ZDO zdo)
     {
@@ -468,6 +478,8 @@ public class ZNet : MonoBehaviour
     /// <summary>Driver: the admin host names; null reads adminlist.txt in the working folder.</summary>
     public List<string> m_adminList;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    /// <summary>Driver: the TCP connection to the server or the clients (set by the Host), if any.</summary>
+    public ZNetTransport m_transport;
     private double m_netTime;
 
     private void Awake()
@@ -481,12 +493,13 @@ public class ZNet : MonoBehaviour
         m_netTime = 0.0;
     }
 
-    /// <summary>Advances the world clock and, on the server, hands each newly ready peer to the
-    /// initial synchronisation.</summary>
+    /// <summary>Advances the world clock, handles what the transport received and, on the server,
+    /// hands each newly ready peer to the initial synchronisation.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         m_netTime += Time.deltaTime;
+        m_transport?.Poll(this);
         if (!m_isServer) return;
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
@@ -499,6 +512,7 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
+        m_transport?.Close();
         if (instance == this) instance = null;
     }
 

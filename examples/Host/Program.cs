@@ -4,8 +4,12 @@
 // command line, then hands each line of standard input to the game's console and runs the game's
 // updates between lines and on a short timer. It ends at the end of its input.
 //
-//   Host [listen|dedicated]   listen: a listen server with a local player (the default)
-//                             dedicated: a dedicated server, no local player
+//   Host [listen|dedicated] [address] [port]   listen: a listen server with a local player (the
+//                             default); dedicated: a dedicated server, no local player. Both take
+//                             clients on address:port (127.0.0.1 and ZNetTransport.DefaultPort by
+//                             default); adminlist.txt in the working folder names the admins' ids.
+//   Host client [address] [port] [id]          a client with a local player, connected to the
+//                             server there; id is its host name ("client" by default)
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
@@ -22,18 +26,24 @@ namespace Host
         private static int Main(string[] args)
         {
             string mode = args.Length > 0 ? args[0].ToLowerInvariant() : "listen";
-            if (mode != "listen" && mode != "dedicated")
+            string address = args.Length > 1 ? args[1] : "127.0.0.1";
+            int port = ZNetTransport.DefaultPort;
+            if (mode != "listen" && mode != "dedicated" && mode != "client" || args.Length > 2 && !int.TryParse(args[2], out port))
             {
-                System.Console.Error.WriteLine("Использование: Host [listen|dedicated]");
+                System.Console.Error.WriteLine("Использование: Host [listen|dedicated] [адрес] [порт] | Host client [адрес] [порт] [id]");
                 return 2;
             }
 
             GameWorld.Create(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"), mode == "dedicated");
+            ZNet.instance.m_isServer = mode != "client";
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             loader.AddComponent<Plugin>();
-            if (mode == "listen") new GameObject("Player").AddComponent<Player>();
+            if (mode != "dedicated") new GameObject("Player").AddComponent<Player>();
             GameWorld.Start();
+            ZNet.instance.m_transport = mode == "client"
+                ? ZNetTransport.Connect(address, port, args.Length > 3 ? args[3] : "client")
+                : ZNetTransport.Listen(address, port);
             EngineLoop.Tick(FrameSeconds);
 
             var lines = new BlockingCollection<string>();
