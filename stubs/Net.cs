@@ -328,11 +328,15 @@ public class ZDOMan
 
     public static long GetSessionID() => instance != null ? instance.m_sessionID : 0L;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(new ZDOID(m_sessionID, m_nextUid++), position, prefabHash);
+
+    /// <summary>A ZDO under the given id, owned by the peer the id names (driver: one another peer
+    /// made, as it arrives here).</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position);
+        var zdo = new ZDO(uid, position);
         zdo.SetPrefab(prefabHash);
-        zdo.SetOwner(m_sessionID);
+        zdo.SetOwner(uid.UserID);
         m_objectsByID[zdo.m_uid] = zdo;
         SectorList(zdo.m_sector, true).Add(zdo);
         return zdo;
