@@ -746,11 +746,16 @@ public class Player : Humanoid
         CreateTombStone();
     }
 
+    /// <summary>The inventory goes into a grave; with the world key DeathKeepEquip the worn items
+    /// stay with the player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void CreateTombStone()
     {
         if (m_inventory.NrOfItems() == 0) return;
-        UnequipAllItems();
+        bool keepEquip = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathKeepEquip);
+        List<ItemDrop.ItemData> kept = keepEquip ? m_inventory.GetEquippedItems() : new List<ItemDrop.ItemData>();
+        if (!keepEquip) UnequipAllItems();
+        m_inventory.GetAllItems().RemoveAll(kept.Contains);
         var grave = new GameObject("Player_tombstone");
         grave.SetActive(false);
         grave.transform.position = transform.position;
@@ -762,6 +767,7 @@ public class Player : Humanoid
         TombStone tombStone = grave.AddComponent<TombStone>();
         grave.SetActive(true);
         container.GetInventory().MoveAll(m_inventory);
+        m_inventory.GetAllItems().AddRange(kept);
         tombStone.Setup(m_playerName, m_playerID);
     }
 
