@@ -54,7 +54,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    /// <summary>Pays the attack's stamina, eitr and health, then fires it; false when a cost cannot be paid.</summary>
+    /// <summary>Pays the attack's stamina, eitr and health, plays its animation, then fires it; false when a cost cannot be paid.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
@@ -68,6 +68,7 @@ public class Attack
         character.UseStamina(stamina);
         character.UseEitr(eitr);
         character.UseHealth(health);
+        character.GetComponent<ZSyncAnimation>()?.SetTrigger(m_attackAnimation);
         switch (m_attackType)
         {
             case AttackType.Projectile: ProjectileAttackTriggered(); break;

@@ -721,6 +721,10 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetInt(int hash, int v) => Owned()?.Set(hash, v);
     public void SetBool(int hash, bool v) => Owned()?.Set(hash + BoolOffset, v ? 1 : 0);
 
+    /// <summary>Driver: the last trigger set (the stand-in plays no animations).</summary>
+    public string m_lastTrigger;
+    public void SetTrigger(string name) => m_lastTrigger = name;
+
     private ZDO Owned()
     {
         ZNetView view = GetComponent<ZNetView>();

@@ -314,6 +314,12 @@ public static class Prefabs
         Projectile("DvergerStaffFire_fireball_projectile", spawnOnHit: "DvergerStaffFire_fire_aoe");
         Projectile("DvergerStaffFire_clusterbomb_projectile", spawnOnHit: "DvergerStaffFire_clusterbomb_aoe");
         Add("fx_DvergerMage_Nova_ring", go => { });
+        Add("grapple_point", go =>
+        {
+            go.AddComponent<ZNetView>();
+            go.AddComponent<GrapplingPoint>();
+        });
+        Projectile("grapple_projectile", spawnOnHit: "grapple_point");
 
         Weapon("SwordBronze", ItemType.OneHandedWeapon, SkillType.Swords, Slash(35f), Melee("swing_longsword"));
         Weapon("SwordIron", ItemType.OneHandedWeapon, SkillType.Swords, Slash(55f), Melee("swing_longsword"));
@@ -344,6 +350,7 @@ public static class Prefabs
         Weapon("DvergerStaffNova", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, new HitData.DamageTypes { m_frost = 40f }, Shoot("DvergerStaffIce_projectile"),
             startEffect: "fx_DvergerMage_Nova_ring");
         Weapon("PickaxeIron", ItemType.TwoHandedWeapon, SkillType.Pickaxes, new HitData.DamageTypes { m_pierce = 20f }, Melee("swing_pickaxe"));
+        Weapon("GrapplingHook", ItemType.OneHandedWeapon, SkillType.None, default, Shoot("grapple_projectile"));
         Item("Hammer", ItemType.Tool, SkillType.None, s => { s.m_attack = new Attack { m_attackStamina = 5f }; }, maxQuality: 1);
 
         Item("ShieldWood", ItemType.Shield, SkillType.Blocking, s => { s.m_blockPower = 10f; s.m_blockPowerPerLevel = 5f; s.m_deflectionForce = 20f; s.m_deflectionForcePerLevel = 5f; });
