@@ -10,8 +10,9 @@ public static class GameWorld
 
     /// <summary>A fresh listen server (or a dedicated one) whose BepInEx config folder is
     /// <paramref name="configPath"/>. ZNet is not started yet, so the plugin can load first; then
-    /// <see cref="Start"/>.</summary>
-    public static void Create(string configPath, bool dedicated = false)
+    /// <see cref="Start"/>. A named <paramref name="player"/> is kept as the game keeps a character:
+    /// the same name is the same player id; without a name the player is a new "Игрок".</summary>
+    public static void Create(string configPath, bool dedicated = false, string player = null)
     {
         Shutdown();
         EngineLoop.Reset();
@@ -36,7 +37,13 @@ public static class GameWorld
         Root.AddComponent<MessageHud>();
         Root.AddComponent<Hud>();
         Root.AddComponent<EnvMan>();
-        Root.AddComponent<Game>().m_playerProfile = new PlayerProfile(random.NextInt64(1L, long.MaxValue), "Игрок");
+        // A player's game has a graphics device and the main camera; a dedicated server has neither.
+        Application.isBatchMode = dedicated;
+        SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
+        if (!dedicated) new GameObject("Main Camera").AddComponent<Camera>().transform.SetParent(Root.transform, false);
+        Root.AddComponent<Game>().m_playerProfile = player != null
+            ? new PlayerProfile(1L + (uint)player.GetStableHashCode(), player)
+            : new PlayerProfile(random.NextInt64(1L, long.MaxValue), "Игрок");
     }
 
     /// <summary>Starts the world: ZNet.Start, as the game does once the scene is up.</summary>

@@ -386,19 +386,20 @@ namespace UnityEngine
 
     public static class Application
     {
-        /// The stand-in runs without a window or graphics device.
-        public static bool isBatchMode => true;
+        /// A dedicated server runs without a window or graphics device; a player's game has them
+        /// (set by GameWorld.Create).
+        public static bool isBatchMode { get; internal set; } = true;
     }
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; internal set; } = Rendering.GraphicsDeviceType.Null;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null }
+    public enum GraphicsDeviceType { Null, Direct3D11 }
 }
 
 namespace UnityEngine.UI

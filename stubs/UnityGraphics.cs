@@ -111,6 +111,9 @@ namespace UnityEngine
         private readonly Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
         private readonly HashSet<string> m_keywords = new HashSet<string>();
 
+        /// A blank material, as the stand-in's own visuals make (Unity makes one from a shader).
+        internal Material() { }
+
         public Material(Material source)
         {
             name = source.name;

@@ -408,7 +408,7 @@ public class VisEquipment : MonoBehaviour
             trail.Emit = enabled;
     }
 
-    /// <summary>A copy of the item prefab under the joint; weapons carry a trail.</summary>
+    /// <summary>A copy of the item prefab under the joint; weapons carry a trail, armour a mesh.</summary>
     public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects, bool backAttach, int quality)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
@@ -422,6 +422,13 @@ public class VisEquipment : MonoBehaviour
             var trail = new GameObject("trail");
             trail.transform.SetParent(copy.transform, false);
             trail.AddComponent<MeleeWeaponTrail>();
+        }
+        if (type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs)
+        {
+            // Armour is drawn by a mesh whose material has a small blank placeholder texture.
+            var material = new Material { name = prefab.name };
+            material.SetTexture(Shader.PropertyToID("_MainTex"), new Texture2D(4, 4, TextureFormat.RGBA32, false, false) { name = prefab.name + "_d" });
+            copy.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
         }
         return copy;
     }

@@ -9,7 +9,8 @@
 //                             clients on address:port (127.0.0.1 and ZNetTransport.DefaultPort by
 //                             default); adminlist.txt in the working folder names the admins' ids.
 //   Host client [address] [port] [id]          a client with a local player, connected to the
-//                             server there; id is its host name ("client" by default)
+//                             server there; id is its host name and its player's name ("client"
+//                             by default): started again with the same id, it is the same player
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
@@ -34,7 +35,8 @@ namespace Host
                 return 2;
             }
 
-            GameWorld.Create(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"), mode == "dedicated");
+            string id = mode == "client" ? (args.Length > 3 ? args[3] : "client") : null;
+            GameWorld.Create(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"), mode == "dedicated", id);
             ZNet.instance.m_isServer = mode != "client";
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
@@ -42,7 +44,7 @@ namespace Host
             if (mode != "dedicated") new GameObject("Player").AddComponent<Player>();
             GameWorld.Start();
             ZNet.instance.m_transport = mode == "client"
-                ? ZNetTransport.Connect(address, port, args.Length > 3 ? args[3] : "client")
+                ? ZNetTransport.Connect(address, port, id)
                 : ZNetTransport.Listen(address, port);
             EngineLoop.Tick(FrameSeconds);
 

@@ -154,7 +154,7 @@ namespace EventRewards.Tests.Bonuses
         }
 
         [Fact]
-        public void Look_MarkTravelsInThePlayersZdo_HeadlessLeavesTheMaterials()
+        public void Look_MarkTravelsInThePlayersZdo_AndTintsTheWornVisual()
         {
             var p = TestWorld.Start(Catalog);
             var helm = Wear(p, "helm");
@@ -163,11 +163,17 @@ namespace EventRewards.Tests.Bonuses
             Assert.Equal(("helm", 0x00FF00), (entry.Definition.Id, entry.Definition.Look.EyeColor));
 
             TestWorld.Tick();
-            Assert.True(RewardLook.Headless);
-            Assert.Null(p.GetComponent<LookVisual>());
+            Assert.False(RewardLook.Headless);
+            var renderer = p.GetComponent<VisEquipment>().m_helmetItemInstance.GetComponent<MeshRenderer>();
+            var original = p.GetComponent<LookVisual>().Helmet.Originals.Single()[0];
+            Assert.Equal("HelmetIron (look " + entry.Definition.Look.CacheKey + ")", renderer.sharedMaterials[0].name);
 
+            // a plain helmet of the same base keeps the visual: its own material comes back
             p.UnequipItem(helm);
+            p.EquipItem(Plain(p, "HelmetIron"));
             Assert.Equal(0, zdo.GetInt(RewardLook.HelmetKey));
+            TestWorld.Tick();
+            Assert.Same(original, renderer.sharedMaterials[0]);
         }
 
         // What a client with a GPU does to the worn armor's texture, texel by texel.

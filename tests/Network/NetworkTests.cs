@@ -111,22 +111,29 @@ namespace EventRewards.Tests.Network
             bob.WaitFor("Отказано: нужны права администратора");
             bob.Dispose();
             server.WaitFor("[ZNet] отключился bob");
+            Thread.Sleep(1500);   // the server's next check, once a second, finds him gone
 
-            alice.Send("eventreward give sword @2");
-            alice.WaitFor("eventreward give: в очереди #1 sword → @2 Игрок");
+            alice.Send("eventreward give coins @2");
+            alice.WaitFor("eventreward give: в очереди #1 coins → @2 bob; игрок не в игре — доставка при следующем входе");
             alice.Send("eventreward queue");
-            alice.WaitFor("#1 sword «Меч ивента» → @2 Игрок");
+            alice.WaitFor("#1 coins «Монеты» → @2 bob");
             alice.Send("eventreward cancel 1");
-            alice.WaitFor("eventreward cancel: #1 sword → @2 Игрок отменена");
+            alice.WaitFor("eventreward cancel: #1 coins → @2 bob отменена");
+            // bob comes back under his id: the same player gets what waited for him
+            alice.Send("eventreward give sword @2");
+            alice.WaitFor("доставка при следующем входе");
+            using var bobAgain = new Host(null, "client", "127.0.0.1", port, "bob");
+            bobAgain.WaitFor("[MessageHud] Дар асов: «Меч ивента» лежит у ваших ног");
+            alice.Send("eventreward players bob");
+            alice.WaitFor("@2 bob — в игре");
+            bobAgain.Dispose();
             // delivered by her character on the server, the message shown on her client
             alice.Send("eventreward give sword @1");
             alice.WaitFor("[MessageHud] Дар асов: «Меч ивента» лежит у ваших ног");
-            alice.Send("eventreward players");
-            alice.WaitFor("@1 Игрок — в игре");
             alice.Send("eventreward revoke sword @1");
-            alice.WaitFor("eventreward revoke: #1 изъятие sword «Меч ивента» у @1 Игрок");
+            alice.WaitFor("eventreward revoke: #1 изъятие sword «Меч ивента» у @1 alice");
             alice.Send("eventreward unrevoke #1");
-            alice.WaitFor("eventreward unrevoke: #1 sword у @1 Игрок отменено");
+            alice.WaitFor("eventreward unrevoke: #1 sword у @1 alice отменено");
             alice.Send("eventhunt status");
             alice.WaitFor("Ивент seeker_hunt_1: остановлен");
 

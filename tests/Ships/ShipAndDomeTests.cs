@@ -82,8 +82,6 @@ namespace EventRewards.Tests.Ships
         public void Weather_MistFieldFogThinningAndRainNearTheShip()
         {
             Player player = TestWorld.Start(Catalog);
-            new GameObject("Main Camera").AddComponent<Camera>();
-            TestWorld.Tick();
             float clearFog = RenderSettings.fogDensity;
             EnvMan.instance.m_forceEnv = "";
             Ship ship = Tagged(player, "weatherboat", Vector3.zero);
