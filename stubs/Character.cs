@@ -509,6 +509,8 @@ public class Player : Humanoid
     protected Skills m_skills;
     protected IDoodadController m_doodadController;
     protected Piece m_hoveringPiece;
+    protected WearNTear m_hoveringWearNTear;
+    protected string m_copiedPiece;
 
     protected override void Awake()
     {
@@ -775,6 +777,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt)
     {
+        UpdateWearNTearHover();
         if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool)
         {
             m_hoveringPiece = null;
@@ -784,6 +787,25 @@ public class Player : Humanoid
     }
 
     public Piece GetHoveringPiece() => m_hoveringPiece;
+
+    /// <summary>With a build tool in the right hand, the building in reach is the one the hammer would repair.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void UpdateWearNTearHover()
+    {
+        m_hoveringWearNTear = null;
+        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return;
+        if (PieceRayTest(out _, out Piece piece)) m_hoveringWearNTear = piece.GetComponent<WearNTear>();
+    }
+
+    /// <summary>Driver (input): with the build tool, the piece in reach becomes the one to place next.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CopyPiece()
+    {
+        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
+        if (!PieceRayTest(out _, out Piece piece)) return false;
+        m_copiedPiece = Utils.GetPrefabName(piece.gameObject);
+        return true;
+    }
 
     /// <summary>The nearest piece within the place distance (the stand-in tests a sphere, not a ray).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

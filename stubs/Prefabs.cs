@@ -184,10 +184,10 @@ public static class Prefabs
     private static Attack Melee(string animation, AttackType type = AttackType.Horizontal) =>
         new Attack { m_attackType = type, m_attackAnimation = animation, m_attackChainLevels = 3 };
 
-    private static Attack Shoot(string projectile, bool looping = false) => new Attack
+    private static Attack Shoot(string projectile, bool looping = false, float eitr = 0f, float health = 0f) => new Attack
     {
         m_attackType = AttackType.Projectile, m_attackAnimation = "bow_fire", m_attackProjectile = Later(projectile),
-        m_loopingAttack = looping, m_attackStamina = 0f,
+        m_loopingAttack = looping, m_attackStamina = 0f, m_attackEitr = eitr, m_attackHealth = health,
     };
 
     // Attacks are made when the table is written, before any prefab is built: a placeholder named
@@ -344,9 +344,9 @@ public static class Prefabs
         Weapon("BowHuntsman", ItemType.Bow, SkillType.Bows, Pierce(42f), Shoot("bow_projectile"));
         Weapon("BowDraugrFang", ItemType.Bow, SkillType.Bows, new HitData.DamageTypes { m_pierce = 47f, m_poison = 15f }, Shoot("bow_projectile"));
         Weapon("CrossbowArbalest", ItemType.Bow, SkillType.Crossbows, Pierce(120f), Shoot("arbalest_projectile"));
-        Weapon("StaffFireball", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, new HitData.DamageTypes { m_fire = 70f, m_blunt = 30f }, Shoot("staff_fireball_projectile"));
+        Weapon("StaffFireball", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, new HitData.DamageTypes { m_fire = 70f, m_blunt = 30f }, Shoot("staff_fireball_projectile", eitr: 20f));
         Weapon("StaffIceShards", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, new HitData.DamageTypes { m_frost = 12f, m_pierce = 6f }, Shoot("staff_iceshard_projectile", true));
-        Weapon("StaffSkeleton", ItemType.TwoHandedWeapon, SkillType.BloodMagic, default, Shoot("staff_skeleton_projectile"));
+        Weapon("StaffSkeleton", ItemType.TwoHandedWeapon, SkillType.BloodMagic, default, Shoot("staff_skeleton_projectile", health: 20f));
         Weapon("DvergerStaffNova", ItemType.TwoHandedWeapon, SkillType.ElementalMagic, new HitData.DamageTypes { m_frost = 40f }, Shoot("DvergerStaffIce_projectile"),
             startEffect: "fx_DvergerMage_Nova_ring");
         Weapon("PickaxeIron", ItemType.TwoHandedWeapon, SkillType.Pickaxes, new HitData.DamageTypes { m_pierce = 20f }, Melee("swing_pickaxe"));

@@ -63,11 +63,14 @@ namespace EventRewards.Tests.Bonuses
                     AccessTools.Method(typeof(Player), "GetTotalFoodValue").Invoke(p, food);
                     return (float)food[bonus == "maxStamina" ? 1 : bonus == "maxEitr" ? 2 : 0];
                 case "eitrRegen": se.ModifyEitrRegen(ref value); return value;
-                case "eitrCost": return new Attack { m_attackEitr = 20f }.GetAttackEitr(p, new ItemDrop.ItemData());
+                case "eitrCost":
+                    var staff = Plain(p, "StaffFireball");
+                    return staff.m_shared.m_attack.GetAttackEitr(p, staff);
                 case "healthCost":
-                    var attack = new Attack { m_attackHealth = 20f };
+                    var bloodStaff = Plain(p, "StaffSkeleton");
+                    var attack = bloodStaff.m_shared.m_attack.Clone();
                     Traverse.Create(attack).Field("m_character").SetValue(p);
-                    Traverse.Create(attack).Field("m_weapon").SetValue(new ItemDrop.ItemData());
+                    Traverse.Create(attack).Field("m_weapon").SetValue(bloodStaff);
                     return attack.GetAttackHealth();
                 case "skillLevel": return p.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
                 case "skillGain": se.ModifyRaiseSkill(Skills.SkillType.Swords, ref value); return value;
@@ -105,11 +108,14 @@ namespace EventRewards.Tests.Bonuses
                     return bonus == "potionPower" ? effect.m_healthOverTime : effect.m_ttl;
                 case "buildStamina": value = 10f; se.ModifyHomeItemStaminaUsage(10f, ref value); return value;
                 case "buildRange":
-                    // A chest 7 m away, beyond the plain 5 m reach of the hammer in hand.
+                    // A chest 7 m away, beyond the plain 5 m reach of the hammer in hand: hovered, hovered
+                    // for repair and copied count 1 each.
                     GameWorld.Spawn("piece_chest_wood", new Vector3(0f, 0f, 7f));
                     p.UpdatePlacement(true, 0f);
+                    value = (p.GetHoveringPiece() != null ? 1f : 0f) + (p.CopyPiece() ? 1f : 0f)
+                        + (Traverse.Create(p).Field("m_hoveringWearNTear").GetValue() != null ? 1f : 0f);
                     Assert.Equal(5f, p.m_maxPlaceDistance);
-                    return p.GetHoveringPiece() != null ? 1f : 0f;
+                    return value;
             }
             throw new System.ArgumentException(bonus);
         }
@@ -142,7 +148,7 @@ namespace EventRewards.Tests.Bonuses
         [InlineData("potionCooldown", "-50", 120f, 60f)]
         [InlineData("potionPower", "50", 50f, 75f)]
         [InlineData("buildStamina", "-50", 10f, 5f)]
-        [InlineData("buildRange", "5", 0f, 1f)]
+        [InlineData("buildRange", "5", 0f, 3f)]
         public void WornRewardChangesTheGameValueUntilTakenOff(string bonus, string value, float plain, float with)
         {
             // Threshold and duration belong to the trinket itself; it takes the plain trinket's slot.

@@ -67,6 +67,7 @@ namespace EventRewards.Tests.Bonuses
             target.m_damageModifiers.m_blunt = HitData.DamageModifier.Immune;
             var ally = new GameObject("Player").AddComponent<Player>();
             ally.transform.position = new Vector3(1f, 0f, 0f);
+            HarmonyLib.Traverse.Create(p).Field("m_eitr").SetValue(20f);   // the staff's eitr cost
 
             Assert.True(p.StartAttack(false));
             TestWorld.Tick(10);

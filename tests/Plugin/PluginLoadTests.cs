@@ -15,6 +15,7 @@ namespace EventRewards.Tests.Plugin
             Assert.Contains("[Limits (server)]", System.IO.File.ReadAllText(TestWorld.Plugin.Config.ConfigFilePath));
             var patched = Harmony.GetAllPatchedMethods().ToList();
             Assert.True(patched.Count > 50);
+            Assert.DoesNotContain(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("buildRange:"));
             foreach (var method in patched)
             {
                 var info = Harmony.GetPatchInfo(method);
