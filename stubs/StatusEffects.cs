@@ -1,6 +1,7 @@
 // Stand-in for the game's status effects, skills and hits (not the real game code): the members the
 // plugin calls, with plain behaviour. SEMan keeps the effects of a character; its Modify* hooks leave
-// the values as they are (no effect of the stand-in changes them), so only the plugin's patches do.
+// the values as they are (no effect of the stand-in changes them), so only the plugin's patches do,
+// except the two fall hooks, which apply each SE_Stats' fall speed cap and fall damage modifier.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -99,11 +100,24 @@ public class SEMan
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { }
 
+    /// <summary>Each SE_Stats' modifier (negative for less) is applied to the base damage; the result
+    /// is clamped at zero.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ModifyFallDamage(float baseDamage, ref float damage) { }
+    public void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        foreach (StatusEffect se in m_statusEffects)
+            if (se is SE_Stats stats) damage += baseDamage * stats.m_fallDamageModifier;
+        if (damage < 0f) damage = 0f;
+    }
 
+    /// <summary>Each SE_Stats with a maximum fall speed above zero caps the falling speed at it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ModifyWalkVelocity(ref Vector3 vel) { }
+    public void ModifyWalkVelocity(ref Vector3 vel)
+    {
+        foreach (StatusEffect se in m_statusEffects)
+            if (se is SE_Stats stats && stats.m_maxMaxFallSpeed > 0f && vel.y < -stats.m_maxMaxFallSpeed)
+                vel.y = -stats.m_maxMaxFallSpeed;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyEitrRegen(ref float eitrMultiplier) { }

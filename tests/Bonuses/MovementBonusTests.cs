@@ -9,7 +9,8 @@ namespace EventRewards.Tests.Bonuses
     {
         const string Catalog = @"{""rewards"":[
  {""id"":""belt"",""basePrefab"":""BeltStrength"",""name"":""Пояс"",""bonuses"":{""doubleJump"":1,""fallDamage"":-50,""grappleRange"":50}},
- {""id"":""feather"",""basePrefab"":""CapeTrollHide"",""name"":""Перо"",""bonuses"":{""featherFall"":true}}]}";
+ {""id"":""feather"",""basePrefab"":""CapeTrollHide"",""name"":""Перо"",""bonuses"":{""featherFall"":true}},
+ {""id"":""feather_cape"",""basePrefab"":""CapeFeather"",""name"":""Перья"",""bonuses"":{""featherFall"":true}}]}";
 
         /// <summary>The reward given by the console and worn as the game equips it.</summary>
         internal static ItemDrop.ItemData Wear(Player p, string id)
@@ -18,6 +19,21 @@ namespace EventRewards.Tests.Bonuses
             var item = p.GetInventory().GetAllItems().Last();
             Assert.True(p.EquipItem(item));
             return item;
+        }
+
+        /// <summary>A drop from 6 m with full health: the damage taken and the fastest fall speed.</summary>
+        static (float, float) Drop(Player p)
+        {
+            p.Heal(100f);
+            p.transform.position = new Vector3(0f, 6f, 0f);
+            float fastest = 0f;
+            for (int i = 0; i < 80; i++)
+            {
+                TestWorld.Tick();
+                fastest = System.Math.Min(fastest, p.GetComponent<Rigidbody>().linearVelocity.y);
+            }
+            Assert.True(p.IsOnGround());
+            return (p.GetMaxHealth() - p.GetHealth(), fastest);
         }
 
         [Fact]
@@ -54,29 +70,27 @@ namespace EventRewards.Tests.Bonuses
         {
             var p = TestWorld.Start(Catalog);
             p.m_healthRegen = 0f;
-            (float, float) Drop()
-            {
-                p.Heal(100f);
-                p.transform.position = new Vector3(0f, 6f, 0f);
-                float fastest = 0f;
-                for (int i = 0; i < 80; i++)
-                {
-                    TestWorld.Tick();
-                    fastest = System.Math.Min(fastest, p.GetComponent<Rigidbody>().linearVelocity.y);
-                }
-                Assert.True(p.IsOnGround());
-                return (p.GetMaxHealth() - p.GetHealth(), fastest);
-            }
-
-            var (plain, plainSpeed) = Drop();
+            var (plain, plainSpeed) = Drop(p);
             Assert.True(plain > 15f);
             var belt = Wear(p, "belt");
-            Assert.Equal(plain / 2f, Drop().Item1, 3);
+            Assert.Equal(plain / 2f, Drop(p).Item1, 3);
             p.UnequipItem(belt);
             Wear(p, "feather");
-            var (feathered, fallSpeed) = Drop();
+            var (feathered, fallSpeed) = Drop(p);
             Assert.Equal((0f, -5f), (feathered, fallSpeed));
             Assert.True(plainSpeed < -5f);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CapeFeather_AloneOrWithFeatherFall_LandsSlowWithNoDamage(bool reward)
+        {
+            var p = TestWorld.Start(Catalog);
+            p.m_healthRegen = 0f;
+            if (reward) Wear(p, "feather_cape");
+            else Assert.True(p.EquipItem(p.GetInventory().AddItem("CapeFeather", 1, 1, 0, 0L, "", false, false)));
+            Assert.Equal((0f, -5f), Drop(p));
         }
 
         [Fact]
