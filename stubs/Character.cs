@@ -778,7 +778,7 @@ public class Player : Humanoid
     public void UpdatePlacement(bool takeInput, float dt)
     {
         UpdateWearNTearHover();
-        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool)
+        if (!HasBuildTool())
         {
             m_hoveringPiece = null;
             return;
@@ -788,12 +788,14 @@ public class Player : Humanoid
 
     public Piece GetHoveringPiece() => m_hoveringPiece;
 
+    private bool HasBuildTool() => m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;
+
     /// <summary>With a build tool in the right hand, the building in reach is the one the hammer would repair.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateWearNTearHover()
     {
         m_hoveringWearNTear = null;
-        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return;
+        if (!HasBuildTool()) return;
         if (PieceRayTest(out _, out Piece piece)) m_hoveringWearNTear = piece.GetComponent<WearNTear>();
     }
 
@@ -801,7 +803,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CopyPiece()
     {
-        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
+        if (!HasBuildTool()) return false;
         if (!PieceRayTest(out _, out Piece piece)) return false;
         m_copiedPiece = Utils.GetPrefabName(piece.gameObject);
         return true;
@@ -830,7 +832,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemovePiece()
     {
-        if (m_rightItem == null || m_rightItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
+        if (!HasBuildTool()) return false;
         if (!PieceRayTest(out _, out Piece piece)) return false;
         float baseUse = m_rightItem.m_shared.m_attack != null ? m_rightItem.m_shared.m_attack.m_attackStamina : 0f;
         float staminaUse = baseUse;
