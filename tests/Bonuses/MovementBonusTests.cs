@@ -21,6 +21,10 @@ namespace EventRewards.Tests.Bonuses
             return item;
         }
 
+        /// <summary>A plain item of the prefab, put in the inventory.</summary>
+        internal static ItemDrop.ItemData Plain(Player p, string prefab, int count = 1) =>
+            p.GetInventory().AddItem(prefab, count, 1, 0, 0L, "", false, false);
+
         /// <summary>A drop from 6 m with full health: the damage taken and the fastest fall speed.</summary>
         static (float, float) Drop(Player p)
         {
@@ -89,7 +93,7 @@ namespace EventRewards.Tests.Bonuses
             var p = TestWorld.Start(Catalog);
             p.m_healthRegen = 0f;
             if (reward) Wear(p, "feather_cape");
-            else Assert.True(p.EquipItem(p.GetInventory().AddItem("CapeFeather", 1, 1, 0, 0L, "", false, false)));
+            else Assert.True(p.EquipItem(Plain(p, "CapeFeather")));
             Assert.Equal((0f, -5f), Drop(p));
         }
 
@@ -97,7 +101,7 @@ namespace EventRewards.Tests.Bonuses
         public void GrappleRange_HookFliesFartherAndTheRopeIsLonger()
         {
             var p = TestWorld.Start(Catalog);
-            var hook = p.GetInventory().AddItem("GrapplingHook", 1, 1, 0, 0L, "", false, false);
+            var hook = Plain(p, "GrapplingHook");
             hook.m_shared.m_attack.m_projectileAccuracy = 0f;
             Assert.True(p.EquipItem(hook));
             GrapplingPoint Throw()

@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static EventRewards.Tests.Bonuses.MovementBonusTests;
 
 namespace EventRewards.Tests.Bonuses
 {
@@ -31,8 +32,6 @@ namespace EventRewards.Tests.Bonuses
             }
             return (p, given);
         }
-
-        static ItemDrop.ItemData Plain(Player p, string prefab) => p.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "", false, false);
 
         static float R(float v) => (float)System.Math.Round(v, 3);
 

@@ -26,9 +26,6 @@ namespace EventRewards.Tests.Bonuses
             return monster;
         }
 
-        static ItemDrop.ItemData Plain(Player p, string prefab, int count = 1) =>
-            p.GetInventory().AddItem(prefab, count, 1, 0, 0L, "", false, false);
-
         static string Animation(Player p) => p.GetComponent<ZSyncAnimation>().m_lastTrigger;
         static float Stance(Player p) => p.GetComponent<ZNetView>().GetZDO().GetFloat(ZSyncAnimation.GetHash("statef"), 0f);
 
