@@ -628,7 +628,7 @@ namespace EventRewards.Core
                 if (validInt)
                 {
                     try { raw = multishotToken.Value<long>(); }
-                    catch (OverflowException)
+                    catch (Exception)
                     {
                         validInt = false;
                     }
@@ -663,7 +663,7 @@ namespace EventRewards.Core
                 if (validNumber)
                 {
                     try { raw = spreadToken.Value<float>(); }
-                    catch (OverflowException)
+                    catch (Exception)
                     {
                         validNumber = false;
                     }
@@ -746,7 +746,7 @@ namespace EventRewards.Core
                 if (validInt)
                 {
                     try { raw = stackValueToken.Value<long>(); }
-                    catch (OverflowException)
+                    catch (Exception)
                     {
                         validInt = false;
                     }

@@ -110,11 +110,14 @@ namespace EventRewards.Core {
                 State = RevocationState.Active,
             };
             // Empty ids are dropped and duplicates skipped; the order of first appearance is kept.
-            // An input with no usable ids still makes an entry with an empty list.
             foreach (string id in rewardIds) {
                 if (!string.IsNullOrEmpty(id) && !entry.Covers(id)) {
                     entry.RewardIds.Add(id);
                 }
+            }
+            // An entry with an empty list could not be loaded back, so such an input is refused.
+            if (entry.RewardIds.Count == 0) {
+                throw new ArgumentException("no reward ids", nameof(rewardIds));
             }
             _entries.Add(entry);
             _byN[entry.N] = entry;

@@ -28,6 +28,10 @@ namespace EventRewards.Tests.Core
             Assert.Equal(2, list.Entries.Count);
             Assert.Equal(3, list.Add(new[] { "d" }, 0, 0, null, T0).N);
             Assert.Equal("c,d", Sorted(list.IdsForStorage()));
+            // An entry with no ids could not be loaded back, so it is never made.
+            Assert.Throws<ArgumentException>(() => list.Add(new[] { "", null }, 0, 0, null, T0));
+            Assert.Equal(3, list.Entries.Count);
+            Assert.True(RevocationJson.Parse(RevocationJson.Serialize(list)).Success);
         }
 
         [Theory]
