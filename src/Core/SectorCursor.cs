@@ -26,7 +26,8 @@ namespace EventRewards.Core
         /// <summary>
         /// Resumable: the cursor keeps Sector and Index, so the next call continues with the item
         /// after the last one visited. stop is checked before each item, so an item is never
-        /// skipped or visited twice across calls. Null sectors are skipped.
+        /// skipped or visited twice across calls, even when visit removes its item from the list.
+        /// Null sectors are skipped.
         /// </summary>
         public void Walk<T>(IList<List<T>> sectors, Action<T> visit, Func<bool> stop)
         {
@@ -39,7 +40,13 @@ namespace EventRewards.Core
                     {
                         if (stop())
                             return;
+                        int count = list.Count;
                         visit(list[Index++]);
+                        // A visit that takes its item out of the list (a destroyed ZDO leaves its
+                        // sector) moves the next item into the visited index, which is then
+                        // visited instead of skipped.
+                        if (list.Count < count)
+                            Index--;
                     }
                 }
                 Sector++;

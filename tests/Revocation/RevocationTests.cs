@@ -168,6 +168,8 @@ namespace EventRewards.Tests.Revocation
             var strangerGrave = Chest("Player_tombstone", 600f, Tagged("SwordIron", "blade"));
             strangerGrave.GetComponent<TombStone>().Setup("Чужой", 77);
             var drop = ItemDrop.DropItem(Tagged("SwordIron", "blade", HostId), 1, new Vector3(-900f, 0f, 40f), Quaternion.identity);
+            // Next to the first in its sector: removing the first must not skip it.
+            var drop2 = ItemDrop.DropItem(Tagged("SwordIron", "blade", HostId), 1, new Vector3(-900f, 0f, 40f), Quaternion.identity);
 
             TestWorld.Run("eventreward revoke blade @1");
             TestWorld.Tick(5);
@@ -177,10 +179,11 @@ namespace EventRewards.Tests.Revocation
             Assert.Empty(Ids(grave));
             Assert.Single(Ids(strangerGrave));
             Assert.False(drop);
+            Assert.False(drop2);
             Assert.True(Logged("изъято из хранилища (Player_tombstone (300, 10)): blade (#1)"));
             Assert.True(Logged("изъято из хранилища (предмет на земле (-900, 40)): blade (#1)"));
             TestWorld.Tick(200);
-            Assert.Equal(3, Saved().Entries[0].RemovedFromStorage);
+            Assert.Equal(4, Saved().Entries[0].RemovedFromStorage);
         }
 
         [Fact]
