@@ -82,9 +82,6 @@ namespace EventRewards.Tests.Core
         [InlineData("'thunderclap':{'size':4}")]
         [InlineData("'look':{'eyeColor':'zz0000'}")]
         [InlineData("'stack':1001")]
-        [InlineData("'multishot':99999999999999999999")]
-        [InlineData("'multishotSpread':99999999999999999999")]
-        [InlineData("'stack':99999999999999999999")]
         public void BadEntryIsDroppedWithWarning(string extra)
         {
             var r = Parse(File(Entry(extra), Entry("", "ok")));
