@@ -379,7 +379,7 @@ namespace EventRewards.Core
                 ["nextN"] = queue.NextN,
                 ["entries"] = entries
             };
-            return HuntJsonUtil.Write(root);
+            return JsonUtil.Write(root);
         }
 
         public static DeliveryQueueResult Parse(string json)
@@ -387,7 +387,7 @@ namespace EventRewards.Core
             DeliveryQueueResult result = new DeliveryQueueResult();
             try
             {
-                Newtonsoft.Json.Linq.JObject root = HuntJsonUtil.ReadObject(json);
+                Newtonsoft.Json.Linq.JObject root = JsonUtil.ReadObject(json);
                 if (root == null)
                 {
                     return Fail(result, "JSON должен быть объектом");
@@ -410,7 +410,7 @@ namespace EventRewards.Core
                         }
                         long n;
                         // The int.MaxValue bound keeps the later (int) cast from wrapping.
-                        if (!HuntJsonUtil.TryInt(o["n"], out n) || n < 1 || n > int.MaxValue)
+                        if (!JsonUtil.TryInt(o["n"], out n) || n < 1 || n > int.MaxValue)
                         {
                             return Fail(result, "n должен быть целым ≥ 1");
                         }
@@ -422,14 +422,14 @@ namespace EventRewards.Core
                             return Fail(result, string.Format("#{0}: нет rewardId", n));
                         }
                         long pid;
-                        if (!HuntJsonUtil.TryInt(o["playerId"], out pid) || pid == 0)
+                        if (!JsonUtil.TryInt(o["playerId"], out pid) || pid == 0)
                         {
                             return Fail(result, string.Format("#{0}: нет целого playerId", n));
                         }
                         long code;
                         // A missing or bad code reads as 0; a value outside 1..int.MaxValue is
                         // also stored as 0 below.
-                        HuntJsonUtil.TryInt(o["code"], out code);
+                        JsonUtil.TryInt(o["code"], out code);
                         Newtonsoft.Json.Linq.JToken stName = o["state"];
                         DeliveryState st;
                         if (stName == null || stName.Type != Newtonsoft.Json.Linq.JTokenType.String || !States.TryGetValue((string)o["state"], out st))
@@ -479,7 +479,7 @@ namespace EventRewards.Core
                 q.SortLoaded();
                 // Only raises NextN: a lower or corrupt nextN cannot bring back a number already
                 // used.
-                if (HuntJsonUtil.TryInt(root["nextN"], out long next) && next > 0 && next <= int.MaxValue)
+                if (JsonUtil.TryInt(root["nextN"], out long next) && next > 0 && next <= int.MaxValue)
                 {
                     q.RaiseNextN((int)next);
                 }

@@ -481,7 +481,7 @@ namespace EventRewards.Core
     }
 
     /// <summary>Тонкие обёртки над Newtonsoft.Json для чистого ядра (LINQ-токены).</summary>
-    internal static class HuntJsonUtil
+    internal static class JsonUtil
     {
         public static Newtonsoft.Json.Linq.JObject ReadObject(string json)
         {
@@ -567,7 +567,7 @@ namespace EventRewards.Core
             Newtonsoft.Json.Linq.JObject root;
             try
             {
-                root = HuntJsonUtil.ReadObject(json);
+                root = JsonUtil.ReadObject(json);
             }
             catch (Newtonsoft.Json.JsonException ex)
             {
@@ -609,7 +609,7 @@ namespace EventRewards.Core
                 long q;
                 // The range is checked on the long value before the narrowing cast, so the (int)
                 // conversion cannot overflow.
-                if (!HuntJsonUtil.TryInt(qToken, out q) || q < 1 || q > 65535)
+                if (!JsonUtil.TryInt(qToken, out q) || q < 1 || q > 65535)
                     result.Errors.Add("trophyQuality должен быть целым от 1 до 65535");
                 else
                     s.TrophyQuality = (int)q;
@@ -619,7 +619,7 @@ namespace EventRewards.Core
             if (wlToken != null)
             {
                 long wl;
-                if (!HuntJsonUtil.TryInt(wlToken, out wl) || wl < 0 || wl > 255)
+                if (!JsonUtil.TryInt(wlToken, out wl) || wl < 0 || wl > 255)
                     result.Errors.Add("trophyWorldLevel должен быть целым от 0 до 255");
                 else
                     s.TrophyWorldLevel = (int)wl;
@@ -629,7 +629,7 @@ namespace EventRewards.Core
             if (goalToken != null)
             {
                 long goal;
-                if (!HuntJsonUtil.TryInt(goalToken, out goal) || goal < 1 || goal > MaxGoal)
+                if (!JsonUtil.TryInt(goalToken, out goal) || goal < 1 || goal > MaxGoal)
                     result.Errors.Add("goal должен быть целым от 1 до " + MaxGoal);
                 else
                     s.Goal = (int)goal;
@@ -641,7 +641,7 @@ namespace EventRewards.Core
                 double interval;
                 // Both bounds are inclusive and NaN cannot occur, since JSON has no NaN literal
                 // for the reader to produce.
-                if (!HuntJsonUtil.TryNumber(intervalToken, out interval) || interval < 1 || interval > 300)
+                if (!JsonUtil.TryNumber(intervalToken, out interval) || interval < 1 || interval > 300)
                     result.Errors.Add("checkIntervalSeconds должен быть числом от 1 до 300");
                 else
                     s.CheckIntervalSeconds = (float)interval;
@@ -704,7 +704,7 @@ namespace EventRewards.Core
                 { "rewardId", s.RewardId },
                 { "autoDeliver", s.AutoDeliver },
             };
-            return HuntJsonUtil.Write(root);
+            return JsonUtil.Write(root);
         }
     }
 }

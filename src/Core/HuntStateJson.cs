@@ -74,7 +74,7 @@ namespace EventRewards.Core
                 ["players"] = players,
                 ["log"] = log,
             };
-            return HuntJsonUtil.Write(root);
+            return JsonUtil.Write(root);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace EventRewards.Core
             var r = new HuntStateResult();
             try
             {
-                JObject root = HuntJsonUtil.ReadObject(json);
+                JObject root = JsonUtil.ReadObject(json);
                 if (root == null)
                 {
                     return Fail(r, "JSON должен быть объектом");
@@ -114,8 +114,8 @@ namespace EventRewards.Core
                     var c = chest as JObject;
                     long chestUserId;
                     long chestId;
-                    if (c == null || !HuntJsonUtil.TryInt(c["userId"], out chestUserId)
-                        || !HuntJsonUtil.TryInt(c["id"], out chestId)
+                    if (c == null || !JsonUtil.TryInt(c["userId"], out chestUserId)
+                        || !JsonUtil.TryInt(c["id"], out chestId)
                         || chestId < 0 || chestId > uint.MaxValue)
                     {
                         return Fail(r, "chest должен содержать userId и id");
@@ -123,11 +123,11 @@ namespace EventRewards.Core
                     double x;
                     // Coordinates are optional: a missing or non-numeric value leaves 0, and the
                     // chest still loads.
-                    HuntJsonUtil.TryNumber(c["x"], out x);
+                    JsonUtil.TryNumber(c["x"], out x);
                     double y;
-                    HuntJsonUtil.TryNumber(c["y"], out y);
+                    JsonUtil.TryNumber(c["y"], out y);
                     double z;
-                    HuntJsonUtil.TryNumber(c["z"], out z);
+                    JsonUtil.TryNumber(c["z"], out z);
                     state.Chest = new HuntChest
                     {
                         UserId = chestUserId,
@@ -167,7 +167,7 @@ namespace EventRewards.Core
                     {
                         var o = p as JObject;
                         long playerId;
-                        if (o == null || !HuntJsonUtil.TryInt(o["playerId"], out playerId)
+                        if (o == null || !JsonUtil.TryInt(o["playerId"], out playerId)
                             || playerId == 0)
                         {
                             return Fail(r, "запись players должна содержать целый playerId ≠ 0");
@@ -214,8 +214,8 @@ namespace EventRewards.Core
                                 CultureInfo.InvariantCulture,
                                 DateTimeStyles.AssumeUniversal |
                                     DateTimeStyles.AdjustToUniversal, out time)
-                            || !HuntJsonUtil.TryInt(o["delta"], out delta)
-                            || !HuntJsonUtil.TryInt(o["count"], out count))
+                            || !JsonUtil.TryInt(o["delta"], out delta)
+                            || !JsonUtil.TryInt(o["count"], out count))
                         {
                             return Fail(r, "запись журнала повреждена");
                         }
@@ -263,7 +263,7 @@ namespace EventRewards.Core
                 return true;
             }
             long n;
-            if (!HuntJsonUtil.TryInt(token, out n) || n < 0 || n > int.MaxValue)
+            if (!JsonUtil.TryInt(token, out n) || n < 0 || n > int.MaxValue)
             {
                 return false;
             }

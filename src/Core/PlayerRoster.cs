@@ -272,7 +272,7 @@ namespace EventRewards.Core {
                 ["nextCode"] = roster.NextCode,
                 ["players"] = players,
             };
-            return HuntJsonUtil.Write(root);
+            return JsonUtil.Write(root);
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace EventRewards.Core {
         public static RosterResult Parse(string json) {
             var res = new RosterResult();
             try {
-                JObject root = HuntJsonUtil.ReadObject(json);
+                JObject root = JsonUtil.ReadObject(json);
                 if (root == null) {
                     return Fail(res, "JSON должен быть объектом");
                 }
@@ -302,10 +302,10 @@ namespace EventRewards.Core {
                         long code, playerId;
                         // Code is read as long and range-checked before the int cast, so a huge
                         // value fails instead of wrapping.
-                        if (!HuntJsonUtil.TryInt(o["code"], out code) || code < 1 || code > int.MaxValue) {
+                        if (!JsonUtil.TryInt(o["code"], out code) || code < 1 || code > int.MaxValue) {
                             return Fail(res, "code должен быть целым ≥ 1");
                         }
-                        if (!HuntJsonUtil.TryInt(o["playerId"], out playerId)) {
+                        if (!JsonUtil.TryInt(o["playerId"], out playerId)) {
                             return Fail(res, "у code " + code + " нет целого playerId");
                         }
                         DateTime firstSeen, lastSeen;
@@ -333,7 +333,7 @@ namespace EventRewards.Core {
                 long next;
                 // nextCode is optional; a missing or out-of-range value is ignored and codes
                 // continue after the largest loaded one.
-                if (HuntJsonUtil.TryInt(root["nextCode"], out next) && next > 0 && next <= int.MaxValue) {
+                if (JsonUtil.TryInt(root["nextCode"], out next) && next > 0 && next <= int.MaxValue) {
                     roster.RaiseNextCode((int)next);
                 }
 

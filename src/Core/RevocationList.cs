@@ -284,13 +284,13 @@ namespace EventRewards.Core {
                 ["nextN"] = list.NextN,
                 ["entries"] = arr,
             };
-            return HuntJsonUtil.Write(root);
+            return JsonUtil.Write(root);
         }
 
         public static RevocationListResult Parse(string json) {
             var res = new RevocationListResult();
             try {
-                JObject root = HuntJsonUtil.ReadObject(json);
+                JObject root = JsonUtil.ReadObject(json);
                 if (root == null) {
                     return Fail(res, "JSON должен быть объектом");
                 }
@@ -309,7 +309,7 @@ namespace EventRewards.Core {
                         }
                         long n;
                         // Read as long and range-checked before the int cast.
-                        if (!HuntJsonUtil.TryInt(o["n"], out n) || n < 1 || n > int.MaxValue) {
+                        if (!JsonUtil.TryInt(o["n"], out n) || n < 1 || n > int.MaxValue) {
                             return Fail(res, "n должен быть целым ≥ 1");
                         }
                         JArray rewardsTok = o["rewardIds"] as JArray;
@@ -335,7 +335,7 @@ namespace EventRewards.Core {
                         long playerId = 0;
                         // A missing or bad playerId reads as 0; that is an error only for player
                         // scope.
-                        HuntJsonUtil.TryInt(o["playerId"], out playerId);
+                        JsonUtil.TryInt(o["playerId"], out playerId);
                         if (scope == Player && playerId == 0) {
                             return Fail(res, "#" + n + ": нет playerId");
                         }
@@ -345,7 +345,7 @@ namespace EventRewards.Core {
                             playerId = 0;
                         }
                         long code = 0;
-                        HuntJsonUtil.TryInt(o["code"], out code);
+                        JsonUtil.TryInt(o["code"], out code);
                         string state = (o["state"] != null && o["state"].Type == JTokenType.String)
                             ? (string)o["state"] : null;
                         if (state != "active" && state != "cancelled") {
@@ -366,8 +366,8 @@ namespace EventRewards.Core {
                             cancelledAt = ca;
                         }
                         long removedP, removedS;
-                        HuntJsonUtil.TryInt(o["removedFromPlayers"], out removedP);
-                        HuntJsonUtil.TryInt(o["removedFromStorage"], out removedS);
+                        JsonUtil.TryInt(o["removedFromPlayers"], out removedP);
+                        JsonUtil.TryInt(o["removedFromStorage"], out removedS);
                         var announced = new HashSet<long>();
                         JArray annTok = o["announced"] as JArray;
                         if (annTok != null) {
@@ -375,7 +375,7 @@ namespace EventRewards.Core {
                                 long a;
                                 // Zero and non-integer ids are skipped rather than failing the
                                 // whole file.
-                                if (HuntJsonUtil.TryInt(at, out a) && a != 0) {
+                                if (JsonUtil.TryInt(at, out a) && a != 0) {
                                     announced.Add(a);
                                 }
                             }
@@ -407,7 +407,7 @@ namespace EventRewards.Core {
                 long next;
                 // nextN is optional and can only raise the counter, never lower it below a loaded
                 // number.
-                if (HuntJsonUtil.TryInt(root["nextN"], out next) && next > 0 && next <= int.MaxValue) {
+                if (JsonUtil.TryInt(root["nextN"], out next) && next > 0 && next <= int.MaxValue) {
                     list.RaiseNextN((int)next);
                 }
 
