@@ -7,6 +7,20 @@ using Newtonsoft.Json.Linq;
 
 namespace EventRewards.Core
 {
+    /// <summary>
+    /// Результат загрузки файла состояния охоты: при ошибке State — null, причины — в Errors.
+    /// </summary>
+    public sealed class HuntStateResult
+    {
+        public bool Success;
+        public HuntState State;
+        public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
+
+        public HuntStateResult()
+        {
+        }
+    }
+
     /// <summary>JSON-файл одной охоты. Проверяет всё, что <see cref="HuntTracker"/>
     /// будет читать приведением типов: иначе один кривой файл тащит за
     /// сбоем каждый следующий Update.</summary>
