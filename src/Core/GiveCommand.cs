@@ -96,9 +96,9 @@ namespace EventRewards.Core
             var ids = new System.Collections.Generic.List<string>();
             // Split without options keeps empty parts, which is what lets a blank id between
             // commas be detected and rejected.
-            foreach (var part0 in list.Split(new[] { ',' }))
+            foreach (var rawPart in list.Split(new[] { ',' }))
             {
-                string part = part0.Trim();
+                string part = rawPart.Trim();
                 if (part.Length == 0) return null;
                 ids.Add(part);
             }
