@@ -204,7 +204,7 @@ namespace EventRewards.Core
         }
 
         /// <summary>Whether the fur and the accent band are at their defaults.</summary>
-        public bool IsV35
+        public bool HasDefaultFurAndBand
         {
             get
             {
@@ -223,13 +223,13 @@ namespace EventRewards.Core
                 // Num keeps at most three decimals, so looks that differ by less than 0.001 share
                 // a key even though Equals tells them apart. The default look yields
                 // "FF1A1A/1.5/8A0F12/0.8/0".
-                string v35 = FormatColor(EyeColor) + "/" + Num(EyeGlow)
+                string baseKey = FormatColor(EyeColor) + "/" + Num(EyeGlow)
                     + "/" + FormatColor(AccentColor) + "/" + Num(AccentStrength) + "/" + Num(Desaturate);
                 // Looks at the fur and band defaults keep the five-field key; all other looks
                 // append four more fields.
-                return IsV35
-                    ? v35
-                    : v35 + "/" + FormatColor(FurColor) + "/" + Num(FurStrength)
+                return HasDefaultFurAndBand
+                    ? baseKey
+                    : baseKey + "/" + FormatColor(FurColor) + "/" + Num(FurStrength)
                         + "/" + Num(AccentMinValue) + "/" + Num(AccentRamp);
             }
         }

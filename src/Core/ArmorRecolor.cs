@@ -69,7 +69,7 @@ namespace EventRewards.Core
             // texture as the region, non-eye texels anywhere still get fur and accent.
             bool hasRegion = !IsWhole(eyeRegion);
             // Read once here instead of for every texel.
-            bool v35 = look.IsV35;
+            bool defaultFurAndBand = look.HasDefaultFurAndBand;
             int eyeTexels = 0;
 
             for (int y = 0; y < height; y++)
@@ -138,7 +138,7 @@ namespace EventRewards.Core
                         // Accent weight rises as saturation falls. Re-reading saturation after
                         // desaturation therefore widens the accent mask; looks at the defaults
                         // keep the original saturation.
-                        if (!v35 && look.Desaturate > 0f)
+                        if (!defaultFurAndBand && look.Desaturate > 0f)
                         {
                             // Only the saturation is re-read. The accent still uses the original
                             // value.

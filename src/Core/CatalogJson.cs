@@ -125,9 +125,9 @@ namespace EventRewards.Core
                         ["accentStrength"] = D.Look.AccentStrength,
                         ["desaturate"] = D.Look.Desaturate,
                     };
-                    // IsV35 looks leave out the fur and accent ramp keys. The other five keys are
-                    // always written.
-                    if (!D.Look.IsV35)
+                    // HasDefaultFurAndBand looks leave out the fur and accent ramp keys. The other five
+                    // keys are always written.
+                    if (!D.Look.HasDefaultFurAndBand)
                     {
                         Lk["furColor"] = ArmorLook.FormatColor(D.Look.FurColor);
                         Lk["furStrength"] = D.Look.FurStrength;

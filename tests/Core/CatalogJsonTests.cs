@@ -6,7 +6,7 @@ namespace EventRewards.Tests.Core
     public class CatalogJsonTests
     {
         // Written in the serializer's own form: every field the parser reads comes back unchanged,
-        // and defaults (quality 1, no stack, V35 look keys) are left out.
+        // and defaults (quality 1, no stack, the look's default fur and band keys) are left out.
         const string Canonical = "{'rewards':[" +
             "{'id':'a','basePrefab':'Sword','name':'A','description':'D','bonuses':{'carryWeight':100.0," +
             "'runStaminaDrain':-20.0,'doubleJump':1,'featherFall':true,'calmDome':true,'resist':{'fire':'resistant'}," +
