@@ -52,7 +52,7 @@ namespace EventRewards.Core
         public float MaxDamagePercent = 20f;
         public float MaxBlockPowerPercent = 100f;
         public float MaxToolTier = 10f;
-        // бонусы v2: потолок resist/прыжков, маны и костей
+        // потолок resist/прыжков, маны и костей
         /// <summary>Strongest resistance level allowed.</summary>
         public ResistLevel MaxResistance = ResistLevel.VeryResistant;
         /// <summary>Extra air jumps ceiling.</summary>
@@ -61,7 +61,7 @@ namespace EventRewards.Core
         public float MaxEitrRegenPercent = 100f;
         public float MaxEitrCostReductionPercent = 50f;
         public float MaxHealthCostReductionPercent = 50f;
-        // бонусы v3: скиллы, адреналин, ветки
+        // скиллы, адреналин, ветки
         public float MaxSkillLevel = 25f;
         public float MaxSkillGainPercent = 100f;
         public float MaxDamageSkillPercent = 100f;
@@ -71,7 +71,7 @@ namespace EventRewards.Core
         public float MaxAdrenalineDurationPercent = 100f;
         public float MaxAdrenalineOnHit = 2f;
         public float MaxShipSpeedPercent = 50f;
-        // v3: длительность награжденного эффекта адреналина
+        // длительность награжденного эффекта адреналина
         /// <summary>Seconds.</summary>
         public float MaxAdrenalineEffectDuration = 180f;
         public float MaxHealthRegenPercent = 100f;
@@ -82,7 +82,7 @@ namespace EventRewards.Core
         public float MaxPotionPowerPercent = 50f;
         public float MaxBuildStaminaReductionPercent = 50f;
         public float MaxBuildRange = 10f;
-        // box 5: новые ветки
+        // новые ветки
         public float MaxArmorPercent = 100f;
         public float MaxFallDamageReductionPercent = 50f;
         public float MaxDurabilityPercent = 400f; // 4x
@@ -102,10 +102,10 @@ namespace EventRewards.Core
         public float MaxMistClearRadius = 30f;
         public float MaxFogClearPercent = 75f;
         public bool AllowRainCloud = true;     // false отключает rainCloud
-        // box 71: потолок добавочного урона стихии
+        // потолок добавочного урона стихии
         /// <summary>Maximum flat added damage per element.</summary>
         public float MaxAddDamage = 100f;
-        // box 72: immune к морозу понижается до veryResistant
+        // immune к морозу понижается до veryResistant
         /// <summary>
         /// Lowers an immune frost resistance to very resistant.
         /// </summary>
@@ -216,7 +216,7 @@ namespace EventRewards.Core
             Out.EitrRegen = Range(Out.EitrRegen, 0f, Math.Max(0f, MaxEitrRegenPercent), rewardId, "eitrRegen", warnings);
             Out.EitrCost = Range(Out.EitrCost, -Math.Max(0f, MaxEitrCostReductionPercent), 0f, rewardId, "eitrCost", warnings);
             Out.HealthCost = Range(Out.HealthCost, -Math.Max(0f, MaxHealthCostReductionPercent), 0f, rewardId, "healthCost", warnings);
-            // v3: адреналин/корабль/regen/еда/зелья/стройка
+            // адреналин/корабль/regen/еда/зелья/стройка
             Out.Adrenaline = Range(Out.Adrenaline, 0f, Math.Max(0f, MaxAdrenalinePercent), rewardId, "adrenaline", warnings);
             Out.AdrenalineThreshold = Range(Out.AdrenalineThreshold, -Math.Max(0f, MaxAdrenalineThresholdReductionPercent), 0f, rewardId, "adrenalineThreshold", warnings);
             Out.AdrenalineDuration = Range(Out.AdrenalineDuration, 0f, Math.Max(0f, MaxAdrenalineDurationPercent), rewardId, "adrenalineDuration", warnings);
@@ -230,7 +230,6 @@ namespace EventRewards.Core
             Out.PotionPower = Range(Out.PotionPower, 0f, Math.Max(0f, MaxPotionPowerPercent), rewardId, "potionPower", warnings);
             Out.BuildStamina = Range(Out.BuildStamina, -Math.Max(0f, MaxBuildStaminaReductionPercent), 0f, rewardId, "buildStamina", warnings);
             Out.BuildRange = Range(Out.BuildRange, 0f, Math.Max(0f, MaxBuildRange), rewardId, "buildRange", warnings);
-            // box 5
             Out.ArmorPercent = Range(Out.ArmorPercent, 0f, Math.Max(0f, MaxArmorPercent), rewardId, "armorPercent", warnings);
             Out.FallDamage = Range(Out.FallDamage, -Math.Max(0f, MaxFallDamageReductionPercent), 0f, rewardId, "fallDamage", warnings);
             Out.Durability = Range(Out.Durability, 0f, Math.Max(0f, MaxDurabilityPercent), rewardId, "durability", warnings);
@@ -283,7 +282,7 @@ namespace EventRewards.Core
                     rewardId, Out.DoubleJump, JumpMax, JumpClamped));
                 Out.DoubleJump = JumpClamped;
             }
-            // box 72: погода игры снимает «Мороз» и «Холод» только при slightlyResistant/resistant/veryResistant,
+            // погода игры снимает «Мороз» и «Холод» только при slightlyResistant/resistant/veryResistant,
             // поэтому immune к морозу понижается до veryResistant.
             if (DowngradeFrostImmune && Out.GetResist(ResistType.Frost) == ResistLevel.Immune)
             {

@@ -32,7 +32,7 @@ namespace EventRewards.Core
                         else Bonuses[Name] = V;
                     }
                 }
-                // v2: флаги, resist, addDamage и скиллы
+                // флаги, resist, addDamage и скиллы
                 if (D.Bonuses.FeatherFall) Bonuses["featherFall"] = true;
                 if (D.Bonuses.Fireproof) Bonuses["fireproof"] = true;
                 if (D.Bonuses.FairWind) Bonuses["fairWind"] = true;
@@ -90,7 +90,7 @@ namespace EventRewards.Core
                 if (D.Effects.Count > 0) Item["effects"] = new JArray(D.Effects);
                 if (D.AdrenalineEffects.Count > 0) Item["adrenalineEffects"] = new JArray(D.AdrenalineEffects);
                 if (D.AdrenalineEffectDuration > 0f) Item["adrenalineEffectDuration"] = D.AdrenalineEffectDuration;
-                // v3: пишутся только поля, отличные от значений по умолчанию
+                // пишутся только поля, отличные от значений по умолчанию
                 if (D.NoRepair) Item["noRepair"] = true;
                 if (D.Indestructible) Item["indestructible"] = true;
                 if (D.Spell != DvergrSpell.None) Item["spell"] = DvergrSpells.Name(D.Spell);
@@ -104,9 +104,9 @@ namespace EventRewards.Core
                     Item["multishot"] = D.Multishot;
                     Item["multishotSpread"] = D.MultishotSpread;
                 }
-                // box 50: 0 по умолчанию на выход не сериализуется
+                // 0 по умолчанию на выход не сериализуется
                 if (D.ShockRadius > 0f) Item["shockRadius"] = D.ShockRadius;
-                // box 65: пустой блок не сериализуется
+                // пустой блок не сериализуется
                 if (D.Thunderclap != null)
                 {
                     var Tc = new JObject();
@@ -114,7 +114,7 @@ namespace EventRewards.Core
                         Tc[Key] = D.Thunderclap.Get(Key);
                     Item["thunderclap"] = Tc;
                 }
-                // box 123: внешний вид любой вещи; пустой блок не сериализуется
+                // внешний вид любой вещи; пустой блок не сериализуется
                 if (D.Look != null)
                 {
                     var Lk = new JObject
@@ -136,7 +136,7 @@ namespace EventRewards.Core
                     }
                     Item["look"] = Lk;
                 }
-                // box 124: судьба предмета при смерти игрока; пишется всегда
+                // судьба предмета при смерти игрока; пишется всегда
                 Item["onDeath"] = DeathFates.Name(D.OnDeath);
                 Items.Add(Item);
             }
