@@ -259,7 +259,7 @@ namespace EventRewards.Core
             // Elements are addressed as indices 0–4 cast to ElementType. Zero entries are left
             // untouched, and negative ones are raised to 0 with a warning labelled "addDamage."
             // plus the element name.
-            for (int E = 0; E < 5; E++)
+            for (int E = 0; E < ElementDamage.Count; E++)
             {
                 ElementType Elem = (ElementType)E;
                 float Add = Out.GetAddDamage(Elem);
@@ -299,7 +299,7 @@ namespace EventRewards.Core
             ResistLevel ResistCap = MaxResistance < 0 ? ResistLevel.None : MaxResistance;
             // All eight resist types are checked as indices 0–7. Any level above the cap is
             // replaced by the cap and reported.
-            for (int K = 0; K < 8; K++)
+            for (int K = 0; K < Resist.TypeCount; K++)
             {
                 ResistType Kind = (ResistType)K;
                 ResistLevel Level = Out.GetResist(Kind);
@@ -332,7 +332,7 @@ namespace EventRewards.Core
         /// </summary>
         private static void ClampSkills(RewardBonuses R, SkillBonus Map, float Max, string Id, List<string> Warnings)
         {
-            for (int I = 0; I < 24; I++)
+            for (int I = 0; I < RewardSkills.Count; I++)
             {
                 float V = R.GetSkill(Map, I);
                 if (V != 0f)

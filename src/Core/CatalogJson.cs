@@ -43,7 +43,7 @@ namespace EventRewards.Core
                 if (D.Bonuses.HasResist)
                 {
                     var ResistObj = new JObject();
-                    for (int K = 0; K < 8; K++)
+                    for (int K = 0; K < Resist.TypeCount; K++)
                     {
                         ResistLevel Level = D.Bonuses.GetResist((ResistType)K);
                         if (Level != ResistLevel.None) ResistObj[Resist.TypeName((ResistType)K)] = Resist.LevelName(Level);
@@ -53,7 +53,7 @@ namespace EventRewards.Core
                 if (D.Bonuses.HasAddDamage)
                 {
                     var AddDamage = new JObject();
-                    for (int E = 0; E < 5; E++)
+                    for (int E = 0; E < ElementDamage.Count; E++)
                     {
                         float V = D.Bonuses.GetAddDamage((ElementType)E);
                         if (V != 0f) AddDamage[ElementDamage.Name((ElementType)E)] = V;
@@ -62,12 +62,12 @@ namespace EventRewards.Core
                 }
                 // Each of the three skill maps becomes its own key, named by RewardSkills.MapName,
                 // and holds only the skills that are not zero.
-                for (int M = 0; M < 3; M++)
+                for (int M = 0; M < RewardSkills.MapCount; M++)
                 {
                     SkillBonus Map = (SkillBonus)M;
                     if (!D.Bonuses.HasSkill(Map)) continue;
                     var Row = new JObject();
-                    for (int I = 0; I < 24; I++)
+                    for (int I = 0; I < RewardSkills.Count; I++)
                     {
                         float V = D.Bonuses.GetSkill(Map, I);
                         if (V != 0f) Row[RewardSkills.Names[I]] = V;

@@ -404,11 +404,11 @@ namespace EventRewards.Core
         /// <summary>
         /// Indexed by (int)ResistType; the fixed size 8 must cover every value of that enum.
         /// </summary>
-        private ResistLevel[] _resist = new ResistLevel[8];
+        private ResistLevel[] _resist = new ResistLevel[Resist.TypeCount];
         /// <summary>
         /// Indexed by (int)ElementType, five slots.
         /// </summary>
-        private float[] _addDamage = new float[5];
+        private float[] _addDamage = new float[ElementDamage.Count];
         private float[][] _skills = NewSkillMaps();
     }
 }

@@ -89,7 +89,7 @@ namespace EventRewards.Core
                 sb.Append("\n<color=orange>").Append(Multishot.TooltipLine(d.Multishot)).Append("</color>");
             Line(sb, "Урон", d.Bonuses.Damage, "%");
             // Five elements are listed here, numbered 0 to 4, matching ElementType casts.
-            for (int t = 0; t < 5; t++)
+            for (int t = 0; t < ElementDamage.Count; t++)
                 Line(sb, "Урон " + ElementDamage.NameRu((ElementType)t), d.Bonuses.GetAddDamage((ElementType)t), "");
             SkillLines(sb, d.Bonuses, SkillBonus.Damage, "Урон ({0})", "%", skillName);
             Line(sb, "Броня", d.Bonuses.ArmorPercent, "%");
@@ -104,7 +104,7 @@ namespace EventRewards.Core
             SkillLines(sb, d.Bonuses, SkillBonus.Gain, "Рост навыка {0}", "%", skillName);
             if (d.Bonuses.FeatherFall) sb.Append("\nСловно пёрышко");
             // Eight resist types are walked; only levels other than None are shown.
-            for (int t = 0; t < 8; t++)
+            for (int t = 0; t < Resist.TypeCount; t++)
             {
                 var lv = d.Bonuses.GetResist((ResistType)t);
                 if (lv != ResistLevel.None)
@@ -169,7 +169,7 @@ namespace EventRewards.Core
             if (!b.HasSkill(map)) return;
             // Skills are indexed 0 to 23 into RewardSkills.Names; HasSkill lets a reward with no
             // entries for this map skip the loop.
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < RewardSkills.Count; i++)
             {
                 float v = b.GetSkill(map, i);
                 if (Math.Abs(v) < 0.005f) continue;
