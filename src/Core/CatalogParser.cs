@@ -507,7 +507,7 @@ namespace EventRewards.Core
                     if (!ignoreUnknownBonuses)
                     {
                         warnings.Add($"Награда '{id}': onDeath '{onDeathToken}' не распознан " +
-                                     $"(допустимы {"keep, drop, destroy"}), пропущена");
+                                     $"(допустимы {DeathFates.AllowedNames}), пропущена");
                         return null;
                     }
                     // TryParse has already written its out value, so a fate is set explicitly.
@@ -531,7 +531,7 @@ namespace EventRewards.Core
                     if (!ignoreUnknownBonuses)
                     {
                         warnings.Add($"Награда '{id}': spell '{spellToken}' не распознан " +
-                                     $"(допустимы {"icebolt, nova, power, heal, fireball, firestorm"}), пропущена");
+                                     $"(допустимы {DvergrSpells.AllowedNames}), пропущена");
                         return null;
                     }
                 }
@@ -618,7 +618,7 @@ namespace EventRewards.Core
 
             // Залповый выстрел лука и арбалета: неверное значение пропускает запись в строгом
             // режиме, на прочем оружии поле отбрасывается с предупреждением.
-            const int MaxMultishot = 7;
+            const int MaxMultishot = Multishot.MaxCount;
             int multishot = 1;
             JToken multishotToken = obj["multishot"];
             if (multishotToken != null && multishotToken.Type != JTokenType.Null)
@@ -653,7 +653,7 @@ namespace EventRewards.Core
             }
 
             // Шаг веера между стрелами выстрела, градусы.
-            float multishotSpread = 4f;
+            float multishotSpread = Multishot.DefaultSpread;
             JToken spreadToken = obj["multishotSpread"];
             if (spreadToken != null && spreadToken.Type != JTokenType.Null)
             {
@@ -669,11 +669,11 @@ namespace EventRewards.Core
                     }
                 }
                 // Сравнения с NaN ложны, поэтому NaN тоже отклоняется.
-                if (!validNumber || !(raw >= 0f) || !(raw <= 30f))
+                if (!validNumber || !(raw >= 0f) || !(raw <= Multishot.MaxSpread))
                 {
                     if (!ignoreUnknownBonuses)
                     {
-                        warnings.Add($"Награда '{id}': multishotSpread должен быть числом от 0 до {30f}, пропущена");
+                        warnings.Add($"Награда '{id}': multishotSpread должен быть числом от 0 до {Multishot.MaxSpread}, пропущена");
                         return null;
                     }
                 }
@@ -692,7 +692,7 @@ namespace EventRewards.Core
                 {
                     if (!ignoreUnknownBonuses)
                     {
-                        warnings.Add($"Награда '{id}': shockRadius должен быть числом от {Num(1f)} до {Num(12f)} (метры), пропущена");
+                        warnings.Add($"Награда '{id}': shockRadius должен быть числом от {Num(ShockWave.MinRadius)} до {Num(ShockWave.MaxRadius)} (метры), пропущена");
                         return null;
                     }
                 }
@@ -837,8 +837,8 @@ namespace EventRewards.Core
                 {
                     if (tolerant) continue;
                     // These bounds only shape the message; the real check is ArmorLook.IsValid.
-                    float max = prop.Name == "eyeGlow" ? 8f : 1f;
-                    float min = prop.Name == "accentRamp" ? 0.01f : 0f;
+                    float max = prop.Name == "eyeGlow" ? ArmorLook.MaxEyeGlow : 1f;
+                    float min = prop.Name == "accentRamp" ? ArmorLook.MinAccentRamp : 0f;
                     warnings.Add($"Награда '{id}': look.{prop.Name} должен быть числом от {Num(min)} до {Num(max)}, пропущена");
                     return false;
                 }
