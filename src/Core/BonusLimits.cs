@@ -240,14 +240,14 @@ namespace EventRewards.Core
             Out.GrappleRange = Range(Out.GrappleRange, 0f, Math.Max(0f, MaxGrappleRangePercent), rewardId, "grappleRange", warnings);
             // Besides the configured limit, hullArmor can never exceed 90. A MaxHullArmorPercent
             // of 120 still gives a ceiling of 90.
-            Out.HullArmor = Range(Out.HullArmor, 0f, Math.Min(90f, Math.Max(0f, MaxHullArmorPercent)), rewardId, "hullArmor", warnings);
+            Out.HullArmor = Range(Out.HullArmor, 0f, Math.Min(BonusCalculator.MaxHullArmorPercent, Math.Max(0f, MaxHullArmorPercent)), rewardId, "hullArmor", warnings);
             Out.Rudder = Range(Out.Rudder, 0f, Math.Max(0f, MaxRudderPercent), rewardId, "rudder", warnings);
             Out.RowSpeed = Range(Out.RowSpeed, 0f, Math.Max(0f, MaxRowSpeedPercent), rewardId, "rowSpeed", warnings);
             // These three have the same double ceiling whatever the config says: domeRadius at
             // most 100, mistClear at most 40 and fogClear at most 90.
-            Out.DomeRadius = Range(Out.DomeRadius, 0f, Math.Min(100f, Math.Max(0f, MaxDomeRadius)), rewardId, "domeRadius", warnings);
-            Out.MistClear = Range(Out.MistClear, 0f, Math.Min(40f, Math.Max(0f, MaxMistClearRadius)), rewardId, "mistClear", warnings);
-            Out.FogClear = Range(Out.FogClear, 0f, Math.Min(90f, Math.Max(0f, MaxFogClearPercent)), rewardId, "fogClear", warnings);
+            Out.DomeRadius = Range(Out.DomeRadius, 0f, Math.Min(BonusCalculator.MaxDomeRadius, Math.Max(0f, MaxDomeRadius)), rewardId, "domeRadius", warnings);
+            Out.MistClear = Range(Out.MistClear, 0f, Math.Min(ShipFog.MaxMistClearRadius, Math.Max(0f, MaxMistClearRadius)), rewardId, "mistClear", warnings);
+            Out.FogClear = Range(Out.FogClear, 0f, Math.Min(ShipFog.MaxFogClearPercent, Math.Max(0f, MaxFogClearPercent)), rewardId, "fogClear", warnings);
             // Only a reward that actually has rainCloud is changed and reported when the setting
             // is off.
             if (Out.RainCloud && !AllowRainCloud)

@@ -44,10 +44,10 @@ namespace EventRewards.Core
                     continue;
                 }
                 // Example: "Karve:80" is stored as 50 and "Raft:-3" as 0, each with a warning.
-                float clamped = pct < 0f ? 0f : (pct > 50f ? 50f : pct);
+                float clamped = pct < 0f ? 0f : (pct > BonusCalculator.MaxShipSpeedSum ? BonusCalculator.MaxShipSpeedSum : pct);
                 if (clamped != pct)
                     warnings?.Add("ShipSpeedPercent: " + name + "=" + pct.ToString(CultureInfo.InvariantCulture)
-                        + " вне диапазона [0; " + 50f.ToString(CultureInfo.InvariantCulture)
+                        + " вне диапазона [0; " + BonusCalculator.MaxShipSpeedSum.ToString(CultureInfo.InvariantCulture)
                         + "], использовано " + clamped.ToString(CultureInfo.InvariantCulture));
                 if (result.ContainsKey(name))
                     warnings?.Add("ShipSpeedPercent: корабль '" + name + "' указан повторно, действует последнее значение");
