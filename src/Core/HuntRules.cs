@@ -152,7 +152,7 @@ namespace EventRewards.Core
 
             var result = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>>();
             foreach (var kv in HuntTracker.Participants(state))
-                if (kv.Value >= 1 && kv.Key != "неизвестно" && !knownNames.Contains(kv.Key))
+                if (kv.Value >= 1 && kv.Key != HuntTracker.UnknownPlayer && !knownNames.Contains(kv.Key))
                     result.Add(kv);
             return result;
         }

@@ -191,7 +191,7 @@ namespace EventRewards.Core
             return edit;
         }
 
-        public static readonly byte[] TagKeyBytes = Encoding.UTF8.GetBytes("elralix.EventRewards.id");
+        public static readonly byte[] TagKeyBytes = Encoding.UTF8.GetBytes(RewardTag.Key);
 
         /// <summary>Поиск подпоследовательности байтов.</summary>
         public static bool ContainsBytes(byte[] data, byte[] pattern)
@@ -267,11 +267,11 @@ namespace EventRewards.Core
                 string value = r.String();
                 // An empty id value does not tag the item. If the key repeats, the last non-empty
                 // value wins.
-                if (key == "elralix.EventRewards.id" && !string.IsNullOrEmpty(value))
+                if (key == RewardTag.Key && !string.IsNullOrEmpty(value))
                 {
                     rewardId = value;
                 }
-                else if (key == "elralix.EventRewards.owner")
+                else if (key == RewardTag.OwnerKey)
                 {
                     ownerId = RewardTag.ParseOwner(value);
                 }
