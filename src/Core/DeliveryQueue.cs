@@ -629,7 +629,7 @@ namespace EventRewards.Core
                     : "";
                 sb.Append(string.Format("Очередь доставки для {0}{1}: ожидают {2}", PlayerCode.Format(code.Value), who, pending.Count));
             }
-            int shown = Math.Min(pending.Count, MaxPlayerLines);
+            int shown = Math.Min(pending.Count, MaxQueueLines);
             for (int i = 0; i < shown; i++)
             {
                 DeliveryEntry e = pending[i];
