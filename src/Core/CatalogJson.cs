@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -141,7 +140,7 @@ namespace EventRewards.Core
                 Items.Add(Item);
             }
             var Root = new JObject { ["rewards"] = Items };
-            return Root.ToString(Formatting.None, Array.Empty<JsonConverter>());
+            return Root.ToString(Formatting.None);
         }
     }
 }
