@@ -101,10 +101,6 @@ namespace EventRewards.Core
         /// </summary>
         public readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, HuntPlayer>> Conflicts
             = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, HuntPlayer>>();
-
-        public HuntEnqueueResult()
-        {
-        }
     }
 
     /// <summary>

@@ -46,10 +46,6 @@ namespace EventRewards.Core
         public HuntSettings Settings;
         public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
         public readonly System.Collections.Generic.List<string> Warnings = new System.Collections.Generic.List<string>();
-
-        public HuntSettingsResult()
-        {
-        }
     }
 
     /// <summary>

@@ -15,10 +15,6 @@ namespace EventRewards.Core
         public bool Success;
         public HuntState State;
         public readonly System.Collections.Generic.List<string> Errors = new System.Collections.Generic.List<string>();
-
-        public HuntStateResult()
-        {
-        }
     }
 
     /// <summary>JSON-файл одной охоты. Проверяет всё, что <see cref="HuntTracker"/>
