@@ -2,7 +2,7 @@ namespace EventRewards.Core
 {
     /// <summary>
     /// Разбор консольной команды give: «&lt;id&gt;[,&lt;id&gt;...]», необязательное количество и необязательный код игрока.
-    /// Чистое ядро — отдельно от плагина, Unity и игрового мира.
+    /// Чистое ядро — отдельно от Location, Unity и игрового мира.
     /// </summary>
     public static class GiveCommand
     {

@@ -49,8 +49,8 @@ namespace EventRewards.Core
     }
 
     /// <summary>
-    /// Разбор и форматирование файла настроек охоты на искателей (elralix.EventRewards.hunt.json).
-    /// Где лежит файл и как его читают/пишут — решает HuntServer; здесь только чистая логика.
+    /// Разбор и форматирование settings.json охоты на искателей. Где лежит файл и как его
+    /// читают/пишут — решает Location; здесь только чистая логика.
     /// Неизвестные ключи не ошибка — Warnings.
     /// </summary>
     public static class HuntSettingsJson
