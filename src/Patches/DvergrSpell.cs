@@ -36,10 +36,10 @@ namespace EventRewards.Patches
             if (reward.Spell == DvergrSpell.Firestorm)
             {
                 // 3 projectiles, at least 12 degrees of spread
-                __instance.m_projectiles = 3;
+                __instance.m_projectiles = DvergrSpells.FirestormProjectiles;
                 // Max keeps an already wider spread instead of narrowing it.
-                __instance.m_projectileAccuracy = Mathf.Max(__instance.m_projectileAccuracy, 12f);
-                __instance.m_projectileAccuracyMin = Mathf.Max(__instance.m_projectileAccuracyMin, 12f);
+                __instance.m_projectileAccuracy = Mathf.Max(__instance.m_projectileAccuracy, DvergrSpells.FirestormSpread);
+                __instance.m_projectileAccuracyMin = Mathf.Max(__instance.m_projectileAccuracyMin, DvergrSpells.FirestormSpread);
             }
 
             Active = reward.Spell;
@@ -141,7 +141,7 @@ namespace EventRewards.Patches
     [HarmonyPatch(typeof(Aoe), nameof(Aoe.Setup))]
     internal static class DvergrSpellAoePatch
     {
-        private static readonly int HealHash = "SE_Dvergr_heal".GetStableHashCode();
+        private static readonly int HealHash = DvergrSpells.HealEffect.GetStableHashCode();
 
         private static void Prefix(Character owner, HitData hitData)
         {
@@ -183,10 +183,10 @@ namespace EventRewards.Patches
             else if (spell == DvergrSpell.Nova && hitData != null)
             {
                 // Example: a 100 damage hit gives 60 frost in the Nova area.
-                __instance.m_damage = new HitData.DamageTypes { m_frost = DvergrSpellDamage.Total(hitData.m_damage) * 0.6f };
+                __instance.m_damage = new HitData.DamageTypes { m_frost = DvergrSpellDamage.Total(hitData.m_damage) * DvergrSpells.NovaDamageFactor };
                 __instance.m_damagePerLevel = default;
                 __instance.m_skill = hitData.m_skill; // hitData carries the caster's skill type
-                var wand = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("DvergerStaffNova") : null;
+                var wand = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(DvergrSpells.NovaStaffItem) : null;
                 var effects = wand != null ? wand.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_startEffect : null;
                 effects?.Create(owner.transform.position, owner.transform.rotation);
             }
