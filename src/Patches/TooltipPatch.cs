@@ -62,7 +62,7 @@ namespace EventRewards.Patches
             // Metadata without a definition: a marker instead of bonus captions.
             tooltip.Set(
                 item.m_shared.m_name,
-                item.GetTooltip(-1) + "\n\n<color=orange>Неизвестная награда</color>",
+                item.GetTooltip(-1) + TooltipFormatter.UnknownBlock,
                 __instance.m_tooltipAnchor,
                 Vector2.zero);
         }
