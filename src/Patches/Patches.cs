@@ -76,7 +76,7 @@ namespace EventRewards.Patches
 
         public static bool TryGet(Player player, out ItemDrop.ItemData item, out RewardDefinition def)
         {
-            item = TrinketItem((Humanoid)player);
+            item = TrinketItem(player);
             def = null;
             // With no trinket, def stays null and the result is false.
             return item != null && RewardState.TryGetReward(item, out def);
@@ -84,7 +84,7 @@ namespace EventRewards.Patches
 
         public static ItemDrop.ItemData Item(Player player)
         {
-            return TrinketItem((Humanoid)player);
+            return TrinketItem(player);
         }
     }
 
