@@ -96,7 +96,7 @@ namespace EventRewards.Patches
         static void Postfix()
         {
             if (!DeliveryServer.Running) return;
-            DeliveryServer.Tick(UnityEngine.Time.deltaTime);
+            DeliveryServer.Tick(Time.deltaTime);
         }
     }
 }

@@ -105,7 +105,7 @@ namespace EventRewards.Patches
         {
             // args[0] is the command word and is dropped first; the optional "back" or "hand" word
             // is dropped next.
-            var parts = new System.Collections.Generic.List<string>(args);
+            var parts = new List<string>(args);
             parts.RemoveAt(0);
             bool back = parts.Count > 0 && parts[0].Equals("back", StringComparison.OrdinalIgnoreCase);
             if (back) parts.RemoveAt(0);

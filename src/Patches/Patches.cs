@@ -226,7 +226,7 @@ namespace EventRewards.Patches
             local.AddAdrenaline(amount);
         }
 
-        static readonly System.Collections.Generic.List<Character> HitThisFrame = new System.Collections.Generic.List<Character>();
+        static readonly List<Character> HitThisFrame = new List<Character>();
         static int _frame = -1;
     }
 
