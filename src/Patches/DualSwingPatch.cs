@@ -25,12 +25,12 @@ namespace EventRewards.Patches
             if (offHand == null)
                 return;
 
-            var owner = weapon.m_shared;
+            var shared = weapon.m_shared;
             // Only when the started animation matches the secondary and not the primary; with both
             // the same it counts as the primary swing.
-            var fromOffHand = owner.m_secondaryAttack != null
-                && __instance.m_attackAnimation == owner.m_secondaryAttack.m_attackAnimation
-                && (owner.m_attack == null || __instance.m_attackAnimation != owner.m_attack.m_attackAnimation);
+            var fromOffHand = shared.m_secondaryAttack != null
+                && __instance.m_attackAnimation == shared.m_secondaryAttack.m_attackAnimation
+                && (shared.m_attack == null || __instance.m_attackAnimation != shared.m_attack.m_attackAnimation);
             var source = fromOffHand ? offHand.m_itemData.m_shared.m_secondaryAttack : offHand.m_itemData.m_shared.m_attack;
 
             if (source == null)
