@@ -68,10 +68,10 @@ namespace EventRewards.Patches
             // Skill adds up to 40%: a skill factor of 0.5 gives 1.2 times the force.
             var skillBoost = 1f + skill * 0.4f;
             var vel = body.linearVelocity;
-            var force2 = c.m_jumpForce * skillBoost;
+            var jumpForce = c.m_jumpForce * skillBoost;
             // Only raises upward speed, so a jump never slows an ascent already faster than the
             // jump.
-            if (vel.y < force2) vel.y = force2;
+            if (vel.y < jumpForce) vel.y = jumpForce;
             vel += MoveDir(c) * (c.m_jumpForceForward * skillBoost);
 
             var seman = c.GetSEMan();
