@@ -29,9 +29,6 @@ namespace EventRewards
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "elralix.EventRewards";
-        /// <summary>
-        /// The load message in Awake repeats this version text, so change both together.
-        /// </summary>
         public const string Version = "0.5.36";
         internal static ManualLogSource Log;
 
@@ -53,7 +50,7 @@ namespace EventRewards
             CommandManager.Instance.AddConsoleCommand(new EventRewardCommand());
             CommandManager.Instance.AddConsoleCommand(new HuntCommand());
             LocalizationManager.Instance.GetLocalization().AddTranslation("Russian", "item_newgameplusitem", "Трофей ивента");
-            Log.LogInfo("Event Rewards 0.5.36 loaded");
+            Log.LogInfo($"Event Rewards {Version} loaded");
         }
 
         private void Update()
