@@ -231,7 +231,7 @@ namespace EventRewards
             // A client must be admin, the server must have the mod, and the request must be sent.
             // The first failing check is reported and stops the rest.
             if (!SynchronizationManager.Instance.PlayerIsAdmin) { Print("Отказано: нужны права администратора"); return; }
-            if (!ModCompatibility.IsModuleOnServer("elralix.EventRewards")) { Print("На сервере нет мода Event Rewards"); return; }
+            if (!ModCompatibility.IsModuleOnServer(Plugin.Guid)) { Print("На сервере нет мода Event Rewards"); return; }
             if (!RewardNetwork.RequestReload()) { Print("Нет подключения к серверу"); return; }
             Print("Запрос отправлен на сервер");
         }
@@ -254,7 +254,7 @@ namespace EventRewards
             }
 
             if (!SynchronizationManager.Instance.PlayerIsAdmin) { Print("Отказано: нужны права администратора"); return; }
-            if (!ModCompatibility.IsModuleOnServer("elralix.EventRewards")) { Print("На сервере нет мода Event Rewards"); return; }
+            if (!ModCompatibility.IsModuleOnServer(Plugin.Guid)) { Print("На сервере нет мода Event Rewards"); return; }
             if (!RewardNetwork.RequestDelivery(sub, arg1, arg2)) { Print("Нет подключения к серверу"); return; }
             // minServer appears only in this message. It is not sent or checked.
             Print($"Запрос отправлен на сервер (нужен Event Rewards {minServer} или новее на сервере)");
@@ -369,7 +369,7 @@ namespace EventRewards
             }
 
             if (!SynchronizationManager.Instance.PlayerIsAdmin) { Print("Отказано: нужны права администратора"); return; }
-            if (!ModCompatibility.IsModuleOnServer("elralix.EventRewards")) { Print("На сервере нет мода Event Rewards"); return; }
+            if (!ModCompatibility.IsModuleOnServer(Plugin.Guid)) { Print("На сервере нет мода Event Rewards"); return; }
             if (!RewardNetwork.RequestHunt(sub, chest)) { Print("Нет подключения к серверу"); return; }
             // This client path needs the hunt support on the server, which is the 0.5.1 version in
             // the message.
