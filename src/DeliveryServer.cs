@@ -730,7 +730,7 @@ namespace EventRewards
             // items carry no mark of the reward.
             if (!def.Plain)
             {
-                item.m_customData["elralix.EventRewards.id"] = def.Id;
+                item.m_customData[RewardTag.Key] = def.Id;
                 RewardTag.SetOwner(item.m_customData, recipient);
             }
             return item;

@@ -183,7 +183,7 @@ namespace EventRewards
                     if (item == null) { Print($"Не удалось создать {r.BasePrefab}"); aborted = true; break; }
                     // Only non-plain rewards get the id tag in custom data. Plain items are
                     // indistinguishable from ordinary ones.
-                    item.m_customData["elralix.EventRewards.id"] = r.Id;
+                    item.m_customData[RewardTag.Key] = r.Id;
                     Patches.DurabilityScale.FillToMax(item);
                 }
 

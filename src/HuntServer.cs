@@ -342,7 +342,7 @@ namespace EventRewards
             sb.Append("Ивент " + _state.Id + ": " + (_state.Active ? "идёт" : "остановлен") + (_state.Completed ? ", цель достигнута" : ""));
             sb.Append("\nПрогресс (максимум): " + _state.Best + " / " + _settings.Goal + ", сейчас в сундуке: " + _state.LastCount);
             sb.Append("\nТрофей: " + _settings.TrophyPrefab + ", уровень " + _settings.TrophyQuality
-                + ", уровень мира " + _settings.TrophyWorldLevel + ", метка " + "elralix.EventHunt.id" + "=" + _state.Id);
+                + ", уровень мира " + _settings.TrophyWorldLevel + ", метка " + HuntTag.Key + "=" + _state.Id);
             // The event id can differ from the settings while an event runs, because a running
             // event keeps its id until stopped.
             if (_settings.Id != _state.Id)

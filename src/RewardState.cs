@@ -49,7 +49,7 @@ namespace EventRewards
             if (item == null || !PluginConfig.Enabled.Value) return false;
             // Items without custom data or without the mod's id key are not rewards.
             if (item.m_customData is not { } data
-                || !data.TryGetValue("elralix.EventRewards.id", out string id)) return false;
+                || !data.TryGetValue(RewardTag.Key, out string id)) return false;
             // Выведенная из обращения награда в бонусах и эффектах не работает.
             if (RevocationClient.IsRevoked(id)) return false;
             return Catalog.TryGet(id, out def);
