@@ -177,7 +177,7 @@ namespace EventRewards
                 int version = package.ReadInt();
                 // Inventories older than version 108 are not parsed and count as 0, warning only
                 // once.
-                if (version < 108)
+                if (version < ItemBlob.MinVersion)
                 {
                     if (!_oldFormatWarned)
                         Plugin.Log.LogWarning("Event Hunt: сундук в старом формате " + version + ", считаю 0");
