@@ -291,7 +291,7 @@ namespace EventRewards
                 int n = pkg.ReadInt();
                 // A report may hold at most 20 entries. A negative or larger count rejects the
                 // whole report, so the loop never runs on an unbounded size.
-                if (n < 0 || n > 20) return false;
+                if (n < 0 || n > RevocationReport.MaxPairs) return false;
                 for (int i = 0; i < n; i++)
                 {
                     string id = pkg.ReadString();
