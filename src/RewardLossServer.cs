@@ -67,8 +67,7 @@ namespace EventRewards
                 {
                     // The player who lost the reward is skipped, and so are null peers.
                     if (peer == null || peer.m_uid == sender) continue;
-                    // 2 is the message type passed as the first argument of ShowMessage.
-                    rpc.InvokeRoutedRPC(peer.m_uid, "ShowMessage", new object[] { 2, text });
+                    rpc.InvokeRoutedRPC(peer.m_uid, "ShowMessage", new object[] { (int)MessageHud.MessageType.Center, text });
                 }
             }
 
