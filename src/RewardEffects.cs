@@ -242,7 +242,7 @@ namespace EventRewards
         {
             // -1 is the marker TtlToRestore checks for. The borrowed ttl is then ignored and the
             // asset ttl is returned.
-            if (Owned.Contains(hash)) Borrowed[hash] = -1f;
+            if (Owned.Contains(hash)) Borrowed[hash] = AssetTtl;
         }
 
         private static void MakePermanent(StatusEffect se)
@@ -267,7 +267,7 @@ namespace EventRewards
         {
             // For example, Borrowed 12 gives back 12; Borrowed -1 or no entry gives back the asset
             // ttl; and with no asset the result is 0.
-            if (Borrowed.TryGetValue(hash, out float borrowed) && borrowed != -1f) return borrowed;
+            if (Borrowed.TryGetValue(hash, out float borrowed) && borrowed != AssetTtl) return borrowed;
             return asset != null ? asset.m_ttl : 0f;
         }
 
