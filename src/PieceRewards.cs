@@ -177,10 +177,10 @@ namespace EventRewards
             if (err != null) { print(err); return; }
             znv.ClaimOwnership();
             zdo.Set(KeyHash, arg);
-            // ValidateTag has already accepted the id, so the lookup is expected to succeed and nd
-            // to be set.
-            RewardState.Catalog.TryGet(arg, out var nd);
-            print(prefab + ": теперь «" + nd.Name + "» (" + arg + "). Действует у игроков с модом 0.5.18+, пока горит купол");
+            // ValidateTag has already accepted the id, so the lookup is expected to succeed and
+            // assigned to be set.
+            RewardState.Catalog.TryGet(arg, out var assigned);
+            print(prefab + ": теперь «" + assigned.Name + "» (" + arg + "). Действует у игроков с модом 0.5.18+, пока горит купол");
             Plugin.Log.LogInfo("Постройка " + prefab + " " + zdo.m_uid + ": награда " + arg + " назначена администратором " + player.GetPlayerName());
         }
     }
