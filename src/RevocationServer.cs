@@ -700,11 +700,11 @@ internal static class RevocationServer
         }
 
         // Владелец могилы берётся у самой могилы.
-        var grave = _gravePrefabs.Contains(prefab) ? zdo.GetLong(ZDOVars.s_owner, 0L) : 0L;
+        var graveOwner = _gravePrefabs.Contains(prefab) ? zdo.GetLong(ZDOVars.s_owner, 0L) : 0L;
 
         // The grave's owner is passed to every lookup so that items in a grave are matched against
         // its owner as well as against each item's own owner id.
-        var edit = ItemBlob.RemoveTagged(bytes, item => _list.EntryForStored(item.RewardId, item.OwnerId, grave) != null);
+        var edit = ItemBlob.RemoveTagged(bytes, item => _list.EntryForStored(item.RewardId, item.OwnerId, graveOwner) != null);
         if (edit.Error != null)
         {
             if (BrokenWarned.Add(zdo.m_uid))
@@ -742,7 +742,7 @@ internal static class RevocationServer
 
         // Removed items are grouped by the entry that matched them, so each revocation gets its
         // own storage count and its own log line; items with no entry are skipped.
-        foreach (var group in edit.RemovedItems.GroupBy(item => _list.EntryForStored(item.RewardId, item.OwnerId, grave)))
+        foreach (var group in edit.RemovedItems.GroupBy(item => _list.EntryForStored(item.RewardId, item.OwnerId, graveOwner)))
         {
             if (group.Key == null)
             {
