@@ -822,16 +822,16 @@ namespace EventRewards
                         "в очередь, проверьте и выдайте вручную");
                 }
             }
-            var untested = HuntDelivery.ManualOnly(state);
-            if (untested.Count > 0)
+            var manual = HuntDelivery.ManualOnly(state);
+            if (manual.Count > 0)
             {
                 // The key includes the count, so the warning repeats whenever the number of
                 // participants without an id changes.
-                if (HuntWarned.Add("manual:" + state.Id + ":" + untested.Count))
+                if (HuntWarned.Add("manual:" + state.Id + ":" + manual.Count))
                 {
                     Plugin.Log.LogWarning("Event Hunt: участники без ID персонажа (вклад записан до 0.5.11) — выдать " +
                         settings.RewardId + " вручную: " + string.Join(", ",
-                        untested.Select(m => m.Key + " (" + m.Value + ")")));
+                        manual.Select(m => m.Key + " (" + m.Value + ")")));
                 }
             }
             return result.StateChanged;
