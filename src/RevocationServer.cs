@@ -206,14 +206,14 @@ internal static class RevocationServer
     /// Шлёт каждому пиру его список изъятий, если состав сменился с последней отправки;
     /// локальному игроку список передаётся в процессе напрямую.
     /// </summary>
-    public static void OnCheck(System.Collections.Generic.IEnumerable<DeliveryServer.OnlineCharacter> online)
+    public static void OnCheck(IEnumerable<DeliveryServer.OnlineCharacter> online)
     {
         if (!Running)
         {
             return;
         }
 
-        var currentIds = new System.Collections.Generic.HashSet<long>();
+        var currentIds = new HashSet<long>();
         foreach (var character in online)
         {
             currentIds.Add(character.PeerUid);
@@ -249,7 +249,7 @@ internal static class RevocationServer
     /// <summary>
     /// Отчёт клиента об изъятых у него наградах; пустой отчёт только подтверждает получение списка.
     /// </summary>
-    public static void HandleReport(long sender, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>> pairs)
+    public static void HandleReport(long sender, List<KeyValuePair<string, int>> pairs)
     {
         if (!Running)
         {
@@ -678,7 +678,7 @@ internal static class RevocationServer
         _passRemoved += count;
         _dirty = true;
         Plugin.Log.LogInfo(RevocationText.StorageRemovalLog(place,
-            new[] { new System.Collections.Generic.KeyValuePair<string, int>(item.RewardId, count) }, entry.N));
+            new[] { new KeyValuePair<string, int>(item.RewardId, count) }, entry.N));
     }
 
     private static void ProcessContainer(ZDO zdo, int prefab, bool fromPending)
