@@ -279,7 +279,7 @@ namespace EventRewards
             // failure returns its message, and success returns whatever DeliveryServer gives back.
             if (!DeliveryServer.Running) return "очередь доставки Event Rewards не работает";
 
-            var reasonError = EventRewards.Core.DeliveryReason.ExternalError(reason);
+            var reasonError = DeliveryReason.ExternalError(reason);
             if (reasonError != null) return reasonError;
 
             if (!ServerCatalog.Current.TryGet(rewardId, out _))
@@ -297,7 +297,7 @@ namespace EventRewards
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null)
                 return "не сервер или мир не загружен";
 
-            var reasonError = EventRewards.Core.DeliveryReason.ExternalError(reason);
+            var reasonError = DeliveryReason.ExternalError(reason);
             if (reasonError != null) return reasonError;
 
             if (!ServerCatalog.Current.TryGet(rewardId, out var def))
