@@ -431,7 +431,7 @@ namespace EventRewards
                 presence = new Presence { Character = character, Since = t, LastPos = position, Still = false };
                 // Replacing the entry keeps the Presence keyed by playerId, with one record per
                 // character even if the peer uid changes.
-                Presences[playerId] =  presence;
+                Presences[playerId] = presence;
             }
             else
             {
