@@ -177,7 +177,7 @@ namespace EventRewards
                 int version = package.ReadInt();
                 // Inventories older than version 108 are not parsed and count as 0, warning only
                 // once.
-                if (version < 108)
+                if (version < ItemBlob.MinVersion)
                 {
                     if (!_oldFormatWarned)
                         Plugin.Log.LogWarning("Event Hunt: сундук в старом формате " + version + ", считаю 0");
@@ -342,7 +342,7 @@ namespace EventRewards
             sb.Append("Ивент " + _state.Id + ": " + (_state.Active ? "идёт" : "остановлен") + (_state.Completed ? ", цель достигнута" : ""));
             sb.Append("\nПрогресс (максимум): " + _state.Best + " / " + _settings.Goal + ", сейчас в сундуке: " + _state.LastCount);
             sb.Append("\nТрофей: " + _settings.TrophyPrefab + ", уровень " + _settings.TrophyQuality
-                + ", уровень мира " + _settings.TrophyWorldLevel + ", метка " + "elralix.EventHunt.id" + "=" + _state.Id);
+                + ", уровень мира " + _settings.TrophyWorldLevel + ", метка " + HuntTag.Key + "=" + _state.Id);
             // The event id can differ from the settings while an event runs, because a running
             // event keeps its id until stopped.
             if (_settings.Id != _state.Id)
